@@ -1,0 +1,14 @@
+using System.IO;
+
+namespace Shared.Storage.Sqlite
+{
+    public class SqliteConnectionStringFactory : Shared.Storage.SQLite.ISQLiteConnectionStringFactory
+    {
+        public string CreateConnectionString(string databasePath, string password = "", bool createIfNotExists = false)
+        {
+            // When createIfNotExists is false, Mode=ReadWrite makes opening a missing file fail
+            // instead of creating it. The password parameter is not used here.
+            return $@"Data Source={Path.GetFullPath(databasePath)}{string.Format("{0}", createIfNotExists ? "" : ";Mode=ReadWrite")}";
+        }
+    }
+}

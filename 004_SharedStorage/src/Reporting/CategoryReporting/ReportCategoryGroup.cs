@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using ManicTime.Storage;
+
+namespace Shared.Storage.Reporting.CategoryReporting
+{
+    /// <summary>
+    /// Report row for a category group; Key and KeyHash map to the GroupKey and GroupKeyHash
+    /// columns.
+    /// </summary>
+    public class ReportCategoryGroup
+    {
+        public string CategoryGroupId { get; set; }
+        public byte ReportGroupType { get; set; }
+        public string KeyHash { get; set; }
+        public string SchemaName { get; set; }
+        public string Key { get; set; }
+        public int CategoryId { get; set; }
+        public DateTime UpdatedUtcTime { get; set; }
+        public RandomSequence Timestamp { get; set; }
+        public Dictionary<string, string> Other { get; set; }
+    }
+}
