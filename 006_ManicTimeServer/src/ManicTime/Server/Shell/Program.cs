@@ -82,7 +82,7 @@ namespace ManicTime.Server.Shell
                 // machine-wide common data folder. Without it, they go in a Data folder resolved
                 // by Paths.
                 var settingsFile = File.Exists(Path.Combine(Paths.ApplicationDir, ".install"))
-                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"ManicTime\Server\ManicTimeServerSettings.json")
+                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ManicTime", "Server", "ManicTimeServerSettings.json")
                     : Path.Combine(Paths.GetAbsolutePath("Data"), "ManicTimeServerSettings.json");
 
                 var settingsFileDir = Path.GetDirectoryName(settingsFile);

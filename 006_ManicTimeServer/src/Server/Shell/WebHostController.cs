@@ -1,0 +1,95 @@
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.ConsoleWriting;
+using Oblatix.ManicTime.Shared.Logging;
+
+namespace Server.Shell
+{
+    /// <summary>
+    /// Builds, starts and stops the web host. The caller owns the process lifetime: the host
+    /// does not listen for console signals itself.
+    /// </summary>
+    public class WebHostController
+    {
+        public const string DefaultUrl = "http://127.0.0.1:8080";
+
+        private readonly GlobalAppSettings _appSettings;
+        private readonly Func<TimeSpan> _getElapsed;
+        private IHost _host;
+        private PosixSignalRegistration _terminationRegistration;
+
+        public WebHostController(GlobalAppSettings appSettings, Func<TimeSpan> getElapsed)
+        {
+            _appSettings = appSettings;
+            _getElapsed = getElapsed;
+        }
+
+        public IServiceProvider Services => _host?.Services;
+
+        public void Initialize(ServerStartupArguments startupArguments)
+        {
+            ApplicationLog.WriteInfo($"Initializing server, arguments '{startupArguments.Arguments}', host {HostEnvironment.Type}.");
+        }
+
+        /// <summary>
+        /// Starts the host and returns the addresses it listens on.
+        /// </summary>
+        public string Start<TStartup>(bool consoleHost, ServerStartupArguments startupArguments, CancellationToken cancellationToken) where TStartup : Startup, new()
+        {
+            var url = _appSettings.GetSnapshot().Get<string>("server.url") ?? DefaultUrl;
+            _host = new HostBuilder()
+                .UseServiceProviderFactory(new AutofacServiceProviderFactory())
+                .ConfigureServices(services => services.AddSingleton<IHostLifetime, CallerLifetime>())
+                .ConfigureWebHost(web => web
+                    .UseKestrel()
+                    .UseUrls(url)
+                    .UseStartup(_ => new TStartup { AppSettings = _appSettings }))
+                .Build();
+
+            // The runtime ends the process on SIGTERM without raising process exit; turning the
+            // signal into an orderly exit lets the caller's exit handlers stop the host.
+            _terminationRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+            {
+                context.Cancel = true;
+                Environment.Exit(0);
+            });
+            _host.StartAsync(cancellationToken).GetAwaiter().GetResult();
+
+            var addresses = string.Join(", ", _host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses);
+            ConsoleWriter.Info($"Listening on {addresses}.", ConsoleLineEnding.OneBreakLine);
+            ConsoleWriter.Info($"Started in {_getElapsed().TotalSeconds:0.0} seconds.", ConsoleLineEnding.OneBreakLine);
+            return addresses;
+        }
+
+        public void Stop()
+        {
+            _host?.StopAsync().GetAwaiter().GetResult();
+        }
+
+        public void Shutdown()
+        {
+            _terminationRegistration?.Dispose();
+            _host?.Dispose();
+            _host = null;
+        }
+
+        private class CallerLifetime : IHostLifetime
+        {
+            public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        }
+    }
+}
