@@ -44,6 +44,7 @@ namespace Shared.Storage.Sqlite
         {
             var builder = new SqliteConnectionStringBuilder();
             builder.DataSource = _appSettingsSnapshot.GetAbsoluteDataPath(databasePath);
+            builder.Pooling = false;
 
             using (var connection = new SqliteConnection(builder.ConnectionString))
             {
@@ -53,7 +54,9 @@ namespace Shared.Storage.Sqlite
 
         public DbConnection CreateConnection(string connectionString)
         {
-            var builder = new SqliteConnectionStringBuilder(connectionString);
+            // The program pools its own connections. Microsoft.Data.Sqlite's pool would keep handles
+            // on files that an upgrade or a password change moves away.
+            var builder = new SqliteConnectionStringBuilder(connectionString) { Pooling = false };
 
             // An in-memory database has no file, so its data source name is left as it is.
             if (builder.Mode != SqliteOpenMode.Memory)

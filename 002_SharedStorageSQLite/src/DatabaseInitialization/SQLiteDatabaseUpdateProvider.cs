@@ -1,6 +1,7 @@
 using System;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Common;
@@ -77,6 +78,18 @@ namespace Shared.Storage.SQLite.DatabaseInitialization
         public virtual bool DatabaseExists()
         {
             return File.Exists(DatabasePath);
+        }
+
+        /// <summary>
+        /// SQLite's quick check of the file; null when it reports no problem.
+        /// </summary>
+        public string CheckDatabaseForErrors()
+        {
+            using (var connection = OpenConnection())
+            {
+                var result = string.Join(Environment.NewLine, connection.EnumerateValues("PRAGMA quick_check").Select(r => r[0].AsString()));
+                return result == "ok" ? null : $"Database file '{DatabasePath}' has errors: {result}";
+            }
         }
 
         public virtual void CreateDatabase()

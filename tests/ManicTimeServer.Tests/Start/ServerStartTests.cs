@@ -6,14 +6,16 @@ using Xunit;
 
 namespace ManicTimeServer.Tests.Start
 {
+    [Collection(nameof(ServerProcess))]
     public class ServerStartTests
     {
         [Fact]
-        public async Task ConsoleHostServesHttpOnTheUrlOfAnAdditionalSettingsFileAndStopsOnSigterm()
+        public async Task ConsoleHostCreatesTheDatabaseServesHttpOnTheUrlOfAnAdditionalSettingsFileAndStopsOnSigterm()
         {
             var port = ServerProcess.FreePort();
             var additional = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
-            File.WriteAllText(additional, $"{{\"server\": {{\"url\": \"http://127.0.0.1:{port}\"}}}}");
+            var dataDir = Path.Combine(Path.GetTempPath(), "mts-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(additional, $"{{\"dataDir\": \"{dataDir}\", \"server\": {{\"url\": \"http://127.0.0.1:{port}\"}}}}");
             var settings = $"{{\"additionalSettings\": [\"{additional}\", \"missing.json\"]}}";
 
             using var server = new ServerProcess(settings);
@@ -27,6 +29,7 @@ namespace ManicTimeServer.Tests.Start
 
             Assert.Equal(0, server.Terminate(TimeSpan.FromSeconds(30)));
             Assert.Contains("Stopped.", server.Output);
+            Assert.True(File.Exists(Path.Combine(dataDir, "ManicTimeCore.db")));
         }
     }
 }

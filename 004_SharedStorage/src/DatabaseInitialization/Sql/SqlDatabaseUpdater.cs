@@ -149,12 +149,12 @@ namespace Shared.Storage.DatabaseInitialization.Sql
         }
 
         /// <summary>
-        /// The provider argument is not used. The row is always written through this updater's own
-        /// provider and tagged with the latest supported version.
+        /// The row is written through the given provider, which may be the upgrade backup, and
+        /// tagged with the latest supported version.
         /// </summary>
         public async Task SetLastUseAsync(IDatabaseUpdaterProvider provider, CancellationToken cancellationToken)
         {
-            using (var connection = Provider.OpenConnection())
+            using (var connection = provider.OpenConnection())
             {
                 var databaseInfo = GetDatabaseInfo(connection);
                 await SetLastUseAsync(connection, _updaters.Last().Version, databaseInfo.LastUseRow?.Timestamp, cancellationToken).ConfigureAwait(false);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -14,6 +15,7 @@ using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
 using Oblatix.ManicTime.Shared.Logging;
+using Shared.Storage.DatabaseInitialization;
 
 namespace Server.Shell
 {
@@ -29,6 +31,7 @@ namespace Server.Shell
         private readonly Func<TimeSpan> _getElapsed;
         private IHost _host;
         private PosixSignalRegistration _terminationRegistration;
+        private bool _started;
 
         public WebHostController(GlobalAppSettings appSettings, Func<TimeSpan> getElapsed)
         {
@@ -44,11 +47,13 @@ namespace Server.Shell
         }
 
         /// <summary>
-        /// Starts the host and returns the addresses it listens on.
+        /// Initializes the databases, starts the host and returns the addresses it listens on;
+        /// an empty string when the databases could not be initialized.
         /// </summary>
         public string Start<TStartup>(bool consoleHost, ServerStartupArguments startupArguments, CancellationToken cancellationToken) where TStartup : Startup, new()
         {
-            var url = _appSettings.GetSnapshot().Get<string>("server.url") ?? DefaultUrl;
+            var snapshot = _appSettings.GetSnapshot();
+            var url = snapshot.Get<string>("server.url") ?? DefaultUrl;
             _host = new HostBuilder()
                 .UseServiceProviderFactory(new AutofacServiceProviderFactory())
                 .ConfigureServices(services => services.AddSingleton<IHostLifetime, CallerLifetime>())
@@ -65,7 +70,18 @@ namespace Server.Shell
                 context.Cancel = true;
                 Environment.Exit(0);
             });
+            Directory.CreateDirectory(snapshot.DataDir());
+            var retryInterval = snapshot.Get<int?>("database.connectionRetryInterval");
+            if (!Services.GetRequiredService<DatabaseInitializer>()
+                    .InitializeAsync(retryInterval == null ? (TimeSpan?)null : TimeSpan.FromSeconds(retryInterval.Value), cancellationToken)
+                    .GetAwaiter().GetResult())
+            {
+                ConsoleWriter.Error("Databases could not be initialized.");
+                return string.Empty;
+            }
+
             _host.StartAsync(cancellationToken).GetAwaiter().GetResult();
+            _started = true;
 
             var addresses = string.Join(", ", _host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses);
             ConsoleWriter.Info($"Listening on {addresses}.", ConsoleLineEnding.OneBreakLine);
@@ -75,7 +91,12 @@ namespace Server.Shell
 
         public void Stop()
         {
-            _host?.StopAsync().GetAwaiter().GetResult();
+            if (_started)
+            {
+                _host.StopAsync().GetAwaiter().GetResult();
+                _started = false;
+            }
+            Services?.GetRequiredService<DatabaseInitializer>().UninitializeAsync(null, CancellationToken.None).GetAwaiter().GetResult();
         }
 
         public void Shutdown()

@@ -1,5 +1,13 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using Autofac;
+using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Helpers;
+using Shared.Storage.DatabaseInitialization;
+using Shared.Storage.Databases;
 
 namespace Oblatix.ManicTime.Server.Hosting
 {
@@ -9,10 +17,38 @@ namespace Oblatix.ManicTime.Server.Hosting
     /// </summary>
     public static class ServerServices
     {
+        public const string DefaultDatabaseType = "SQLite";
+
         public static void Register(ContainerBuilder builder, GlobalAppSettings appSettings)
         {
+            var snapshot = appSettings.GetSnapshot();
             builder.RegisterInstance(appSettings);
             builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+            builder.RegisterType<TempFileHandler>().SingleInstance();
+
+            var databaseType = snapshot.Get<string>("database.type") ?? DefaultDatabaseType;
+            var databaseServiceProvider = FindPartType<DatabaseServiceProviderAttribute>(a => a.DatabaseType.EqualsIgnoringCase(databaseType) && a.Role == "Document")
+                ?? throw new InvalidOperationException($"Database type '{databaseType}' not found.");
+            ((IDatabaseServiceProvider)Activator.CreateInstance(databaseServiceProvider)).RegisterServices(builder);
+            builder.RegisterType<DatabaseInitializer>().SingleInstance();
+        }
+
+        /// <summary>
+        /// The class of the part assemblies beside the program that carries the attribute
+        /// matching the predicate.
+        /// </summary>
+        private static Type FindPartType<TAttribute>(Func<TAttribute, bool> predicate) where TAttribute : Attribute
+        {
+            return LoadPartAssemblies()
+                .SelectMany(a => a.GetTypesOrEmpty())
+                .FirstOrDefault(t => t.GetCustomAttributes<TAttribute>().Any(predicate));
+        }
+
+        private static Assembly[] LoadPartAssemblies()
+        {
+            return Directory.GetFiles(AppContext.BaseDirectory, "Shared.*.dll")
+                .Select(f => Assembly.Load(AssemblyName.GetAssemblyName(f)))
+                .ToArray();
         }
     }
 }

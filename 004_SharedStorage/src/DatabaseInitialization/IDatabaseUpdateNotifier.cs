@@ -1,0 +1,9 @@
+namespace Shared.Storage.DatabaseInitialization
+{
+    public interface IDatabaseUpdateNotifier
+    {
+        void UpgradeStarted();
+
+        void DatabaseInitializationCompleted();
+    }
+}
