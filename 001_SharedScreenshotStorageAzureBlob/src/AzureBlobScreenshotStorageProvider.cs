@@ -7,8 +7,8 @@ namespace Shared.ScreenshotStorage.AzureBlob
 	using System.Threading.Tasks;
 	using Blob;
 	using Blob.Container;
-	using Finkit.ManicTime.Shared.Screenshots.Storage;
-	using Finkit.ManicTime.Shared.Screenshots.Storage.Observer;
+	using Oblatix.ManicTime.Shared.Screenshots.Storage;
+	using Oblatix.ManicTime.Shared.Screenshots.Storage.Observer;
 
 	/// <summary>
 	/// Maps the user, device and capture-date folder layout onto blob name prefixes; storage has no

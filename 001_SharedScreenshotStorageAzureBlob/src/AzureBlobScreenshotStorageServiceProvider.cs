@@ -3,7 +3,7 @@ namespace Shared.ScreenshotStorage.AzureBlob
 	using Autofac;
 	using Blob;
 	using Blob.Container;
-	using Finkit.ManicTime.Shared.Screenshots.Storage;
+	using Oblatix.ManicTime.Shared.Screenshots.Storage;
 
 	[ScreenshotStorageServiceProvider("AzureBlob")]
 	public class AzureBlobScreenshotStorageServiceProvider : IScreenshotStorageServiceProvider

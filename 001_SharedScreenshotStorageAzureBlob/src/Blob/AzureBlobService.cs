@@ -8,8 +8,8 @@ namespace Shared.ScreenshotStorage.AzureBlob.Blob
 	using System.Threading;
 	using System.Threading.Tasks;
 	using Container;
-	using Finkit.ManicTime.Shared.Screenshots.Storage;
-	using Finkit.ManicTime.Shared.Screenshots.Storage.Observer;
+	using Oblatix.ManicTime.Shared.Screenshots.Storage;
+	using Oblatix.ManicTime.Shared.Screenshots.Storage.Observer;
 	using Microsoft.WindowsAzure.Storage;
 	using Microsoft.WindowsAzure.Storage.Blob;
 
@@ -66,7 +66,7 @@ namespace Shared.ScreenshotStorage.AzureBlob.Blob
 
 				return new ScreenshotPathWithSize(blob.GetLocalPath(), blob.Properties.Length);
 			}
-			catch (StorageException e) when (e.Message.Contains(HttpStatusCode.NotFound.ToString()))
+			catch (StorageException e) when (e.RequestInformation?.HttpStatusCode == (int) HttpStatusCode.NotFound)
 			{
 				// blob doesn't exist
 				return null;

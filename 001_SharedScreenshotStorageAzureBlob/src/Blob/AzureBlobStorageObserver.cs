@@ -3,9 +3,9 @@ namespace Shared.ScreenshotStorage.AzureBlob.Blob
 	using System;
 	using System.Reactive.Linq;
 	using System.Reactive.Subjects;
-	using Finkit.ManicTime.Shared.Screenshots.Storage;
-	using Finkit.ManicTime.Shared.Screenshots.Storage.Observer;
-	using Finkit.ManicTime.Shared.Screenshots.Storage.Store;
+	using Oblatix.ManicTime.Shared.Screenshots.Storage;
+	using Oblatix.ManicTime.Shared.Screenshots.Storage.Observer;
+	using Oblatix.ManicTime.Shared.Screenshots.Storage.Store;
 
 	/// <summary>
 	/// Publishes screenshot created and deleted events while started; outside Start and Stop

@@ -1,7 +1,7 @@
 namespace Shared.ScreenshotStorage.AzureBlob.Blob.Container
 {
 	using System;
-	using Finkit.ManicTime.Shared.Helpers;
+	using Oblatix.ManicTime.Shared.Helpers;
 	using Microsoft.WindowsAzure.Storage.Blob;
 
 	/// <summary>

@@ -3,8 +3,8 @@ namespace Shared.ScreenshotStorage.AzureBlob.Blob.Container
 	using System;
 	using System.Threading;
 	using System.Threading.Tasks;
-	using Finkit.ManicTime.Shared;
-	using Finkit.ManicTime.Shared.Screenshots;
+	using Oblatix.ManicTime.Shared;
+	using Oblatix.ManicTime.Shared.Screenshots;
 	using Microsoft.WindowsAzure.Storage.Blob;
 
 	/// <summary>

@@ -8,5 +8,13 @@ namespace Oblatix.ManicTime.Shared.Helpers
         {
             return string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
         }
+
+        /// <summary>
+        /// The value without the given ending; unchanged when it does not end with it.
+        /// </summary>
+        public static string RemoveEnd(this string value, string end)
+        {
+            return value.EndsWith(end, StringComparison.Ordinal) ? value.Substring(0, value.Length - end.Length) : value;
+        }
     }
 }

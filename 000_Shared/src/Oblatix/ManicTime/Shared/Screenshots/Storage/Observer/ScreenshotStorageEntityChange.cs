@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.Screenshots.Storage.Observer
+{
+    public enum ScreenshotStorageEntityChange
+    {
+        ScreenshotCreated,
+        ScreenshotDeleted
+    }
+}
