@@ -1,11 +1,15 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reactive.Subjects;
 using System.Reflection;
 using Autofac;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Screenshots;
+using Oblatix.ManicTime.Shared.Screenshots.Storage;
+using Oblatix.ManicTime.Shared.Screenshots.Storage.Store;
 using Shared.Storage.DatabaseInitialization;
 using Shared.Storage.Databases;
 
@@ -31,24 +35,39 @@ namespace Oblatix.ManicTime.Server.Hosting
                 ?? throw new InvalidOperationException($"Database type '{databaseType}' not found.");
             ((IDatabaseServiceProvider)Activator.CreateInstance(databaseServiceProvider)).RegisterServices(builder);
             builder.RegisterType<DatabaseInitializer>().SingleInstance();
+
+            RegisterScreenshotStorage(builder, snapshot.Get<string>(ScreenshotSettingsExtensions.StorageKey));
         }
 
         /// <summary>
-        /// The class of the part assemblies beside the program that carries the attribute
-        /// matching the predicate.
+        /// Registers the screenshot storage part whose [ScreenshotStorageServiceProvider] carries the
+        /// configured name, and the store it saves through; none when no storage is named.
+        /// </summary>
+        private static void RegisterScreenshotStorage(ContainerBuilder builder, string storageName)
+        {
+            if (string.IsNullOrEmpty(storageName))
+                return;
+
+            var serviceProviderType = FindPartType<ScreenshotStorageServiceProviderAttribute>(a => a.Name.EqualsIgnoringCase(storageName))
+                ?? throw new InvalidOperationException($"No screenshot storage named '{storageName}'.");
+            ((IScreenshotStorageServiceProvider)Activator.CreateInstance(serviceProviderType)).RegisterServices(builder);
+
+            var commited = new Subject<ScreenshotStreamCommitedEvent>();
+            builder.RegisterInstance(commited).As<IObservable<ScreenshotStreamCommitedEvent>>().As<IObserver<ScreenshotStreamCommitedEvent>>();
+            builder.RegisterType<ScreenshotStore>().SingleInstance();
+            builder.RegisterType<ScreenshotDirectoryBuilder>().SingleInstance();
+        }
+
+        /// <summary>
+        /// The class of the part assemblies beside the program (Shared.*.dll) that carries the
+        /// attribute matching the predicate.
         /// </summary>
         private static Type FindPartType<TAttribute>(Func<TAttribute, bool> predicate) where TAttribute : Attribute
         {
-            return LoadPartAssemblies()
-                .SelectMany(a => a.GetTypesOrEmpty())
-                .FirstOrDefault(t => t.GetCustomAttributes<TAttribute>().Any(predicate));
-        }
-
-        private static Assembly[] LoadPartAssemblies()
-        {
             return Directory.GetFiles(AppContext.BaseDirectory, "Shared.*.dll")
                 .Select(f => Assembly.Load(AssemblyName.GetAssemblyName(f)))
-                .ToArray();
+                .SelectMany(a => a.GetTypesOrEmpty())
+                .FirstOrDefault(t => t.GetCustomAttributes<TAttribute>().Any(predicate));
         }
     }
 }
