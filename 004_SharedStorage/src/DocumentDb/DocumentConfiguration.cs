@@ -55,9 +55,9 @@ namespace Shared.Storage.DocumentDb
         /// An update must name the stored timestamp in this property; the next one is computed
         /// from it.
         /// </summary>
-        public DocumentConfiguration<T> SetComputedTimestamp(Expression<Func<T, string>> timestamp, Func<string, string> getNextTimestamp)
+        public DocumentConfiguration<T> SetComputedTimestamp(Func<T, string> timestamp, Func<string, string> getNextTimestamp)
         {
-            GetTimestamp = timestamp.Compile();
+            GetTimestamp = timestamp;
             GetNextTimestamp = getNextTimestamp;
             return this;
         }

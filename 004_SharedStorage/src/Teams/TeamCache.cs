@@ -3,7 +3,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Shared;
+using Oblatix.ManicTime.Shared;
 using Shared.Storage.Caching;
 
 namespace Shared.Storage.Teams
@@ -25,10 +25,10 @@ namespace Shared.Storage.Teams
         {
             _teamDatabase = teamDatabase;
             _cacheManager = new TimestampedValueCacheManager<int, Team>(te => te?.Timestamp, te => te.TeamId);
-            // Subscribes before the subject is created, so a TeamSaved arriving during
-            // construction would find _cacheUpdatedSubject still null.
-            _teamSavedSubscription = teamSavedObservable.Subscribe(OnTeamSaved);
+            // The subject exists before subscribing, so a TeamSaved arriving during construction
+            // can be passed on.
             _cacheUpdatedSubject = new Subject<CachedValueUpdated<int, Team>>();
+            _teamSavedSubscription = teamSavedObservable.Subscribe(OnTeamSaved);
         }
 
         public Team Get(int teamId)

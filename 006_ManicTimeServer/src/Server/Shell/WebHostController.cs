@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -15,6 +16,7 @@ using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.StartupServices;
 using Shared.Storage.DatabaseInitialization;
 
 namespace Server.Shell
@@ -32,6 +34,7 @@ namespace Server.Shell
         private IHost _host;
         private PosixSignalRegistration _terminationRegistration;
         private bool _started;
+        private IStartupService[] _startupServices = new IStartupService[0];
 
         public WebHostController(GlobalAppSettings appSettings, Func<TimeSpan> getElapsed)
         {
@@ -80,6 +83,13 @@ namespace Server.Shell
                 return string.Empty;
             }
 
+            _startupServices = Services.GetRequiredService<IEnumerable<IStartupService>>().ToArray();
+            foreach (var startupService in _startupServices)
+            {
+                if (startupService.StartAsync(cancellationToken).GetAwaiter().GetResult() != StartupServiceStartResult.Success)
+                    ConsoleWriter.Error($"Service '{startupService.GetType().Name}' did not start.");
+            }
+
             _host.StartAsync(cancellationToken).GetAwaiter().GetResult();
             _started = true;
 
@@ -96,6 +106,11 @@ namespace Server.Shell
                 _host.StopAsync().GetAwaiter().GetResult();
                 _started = false;
             }
+            foreach (var startupService in _startupServices.Reverse())
+            {
+                startupService.StopAsync(CancellationToken.None).GetAwaiter().GetResult();
+            }
+            _startupServices = new IStartupService[0];
             Services?.GetRequiredService<DatabaseInitializer>().UninitializeAsync(null, CancellationToken.None).GetAwaiter().GetResult();
         }
 

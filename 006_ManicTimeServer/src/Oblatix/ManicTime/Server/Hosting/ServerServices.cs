@@ -10,6 +10,8 @@ using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.Screenshots.Storage;
 using Oblatix.ManicTime.Shared.Screenshots.Storage.Store;
+using Oblatix.ManicTime.Server.Settings;
+using Shared.Storage;
 using Shared.Storage.DatabaseInitialization;
 using Shared.Storage.Databases;
 
@@ -35,6 +37,8 @@ namespace Oblatix.ManicTime.Server.Hosting
                 ?? throw new InvalidOperationException($"Database type '{databaseType}' not found.");
             ((IDatabaseServiceProvider)Activator.CreateInstance(databaseServiceProvider)).RegisterServices(builder);
             builder.RegisterType<DatabaseInitializer>().SingleInstance();
+            builder.RegisterStorage();
+            builder.RegisterType<ServerSettingsService>().As<IServerSettingsService>().SingleInstance();
 
             RegisterScreenshotStorage(builder, snapshot.Get<string>(ScreenshotSettingsExtensions.StorageKey));
         }

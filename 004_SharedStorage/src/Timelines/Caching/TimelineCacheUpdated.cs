@@ -1,0 +1,12 @@
+namespace Shared.Storage.Timelines.Caching
+{
+    public class TimelineCacheUpdated
+    {
+        public TimelineCacheUpdated(string timelineKey)
+        {
+            TimelineKey = timelineKey;
+        }
+
+        public string TimelineKey { get; }
+    }
+}

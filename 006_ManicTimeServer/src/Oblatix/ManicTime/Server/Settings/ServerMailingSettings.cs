@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.Settings
+{
+    public class ServerMailingSettings
+    {
+        public bool Enabled { get; set; }
+    }
+}
