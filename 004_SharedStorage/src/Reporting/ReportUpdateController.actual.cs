@@ -205,7 +205,7 @@ namespace Shared.Storage.Reporting
 						statusChangedSubscription.Dispose();
 						// Removing the entries under the lock lets a running delete finish before
 						// the updater is disposed.
-						using (await asyncLock.LockAsync(cancellationToken).ConfigureAwait(false))
+						using (await asyncLock.LockAsync(CancellationToken.None).ConfigureAwait(false))
 						{
 							_lockByReportName.TryRemove(ReportNames.Get(reportGenerator), out var _);
 							_updaterByReportName.TryRemove(ReportNames.Get(reportGenerator), out var _);

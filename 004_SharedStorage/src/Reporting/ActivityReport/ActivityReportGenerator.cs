@@ -97,7 +97,7 @@ namespace Shared.Storage.Reporting.ActivityReport
                 // from this grouping.
                 var reportChanges = ReportGeneratorHelper.CreateReportChanges(changes);
 
-                var entityCache = await ReportGeneratorHelper.CreateEntityCacheAsync(_timelineService, _database.EntityReportDatabase, timeline, reportChanges, preUpdateEntityCache: null, cancellationToken: cancellationToken).ConfigureAwait(false);
+                var entityCache = await ReportGeneratorHelper.CreateEntityCacheAsync(_timelineService, _database.EntityReportDatabase, timeline, reportChanges, validReportGroupTypes: null, cancellationToken: cancellationToken).ConfigureAwait(false);
                 var activities = await CreateActivityCacheAsync(timeline, reportChanges, entityCache, cancellationToken).ConfigureAwait(false);
 
                 // Source ids are filled only for timelines that use the activity update protocol;

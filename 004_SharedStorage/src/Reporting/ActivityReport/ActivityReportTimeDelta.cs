@@ -1,4 +1,4 @@
-using Finkit.ManicTime.Shared;
+using Oblatix.ManicTime.Shared;
 
 namespace Shared.Storage.Reporting.ActivityReport
 {

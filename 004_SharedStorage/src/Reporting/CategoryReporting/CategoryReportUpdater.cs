@@ -3,9 +3,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared.Storage.Categories;
-using Finkit.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Helpers;
 using ManicTime.Storage;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Profiling;
 using System.Diagnostics;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-using Finkit.ManicTime.Shared;
+using Oblatix.ManicTime.Shared;
 using Shared.Storage.Reporting.ActivityReport.Sql;
 
 namespace Shared.Storage.Reporting.CommonQueries

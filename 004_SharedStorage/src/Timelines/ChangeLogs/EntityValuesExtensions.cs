@@ -1,3 +1,6 @@
+using System;
+using Oblatix.ManicTime.Shared;
+
 namespace Shared.Storage.Timelines.ChangeLogs
 {
     /// <summary>
@@ -14,6 +17,15 @@ namespace Shared.Storage.Timelines.ChangeLogs
         public static T[] GetArrayOrDefault<T>(this EntityValues values, string key)
         {
             return values.GetValueOrDefault<T[]>(key);
+        }
+    
+        /// <summary>
+        /// The activity's time, stored under ActivityTimeInterval.FieldName.
+        /// </summary>
+        public static ActivityTimeInterval GetActivityTimeInterval(this EntityValues values)
+        {
+            var time = values.GetToken(ActivityTimeInterval.FieldName);
+            return new ActivityTimeInterval(time["start"].ToObject<DateTimeOffset>(), time["end"].ToObject<DateTimeOffset>());
         }
     }
 }

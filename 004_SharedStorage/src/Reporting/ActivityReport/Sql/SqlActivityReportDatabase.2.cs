@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Profiling;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.Sequences;
@@ -201,7 +201,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                             .Append(DbQueryParameter.Create("ToTime", toTime))
                             .ToArray(),
                         batchSize,
-                        (batch, ct) => onBatchReady(batch.Select(CreateActivityWithTimelinePublishKey)
+                        (batch, ct) => onBatchReady(batch.Select(r => CreateActivityWithTimelinePublishKey(timelinePublishKeysByReportId[r[0].AsInt32()], r))
                                 .Where(
                                     r =>
                                     {

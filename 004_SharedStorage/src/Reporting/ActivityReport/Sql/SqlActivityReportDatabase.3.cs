@@ -1,6 +1,6 @@
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Profiling;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.Reporting.CommonQueries;
@@ -76,8 +76,8 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                         // The tag query is skipped only when tags were given, inverse is false and
                         // none of the tags resolved to a common group list. An include filter that
                         // matches nothing therefore returns no rows for those timelines. An
-                        // exclude filter, or no filter at all, still queries every report.
-                        if (inverse || tags == null || commonGroupListIds.Any())
+                        // exclude filter, or no filter at all (null or empty), still queries every report.
+                        if (inverse || tags == null || !tags.Any() || commonGroupListIds.Any())
                         {
                             using (Profiler.Task("EnumerateFirstLastActivities.Tags"))
                             {
@@ -452,9 +452,8 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                 var notCachedCommonIds = new List<int>();
                 var groups = new Dictionary<int, ActivityReportCommonGroup>();
-                // Unlike the group list overload, the ids are not deduplicated. A repeated id that
-                // is already cached makes groups.Add throw.
-                foreach (int commonId in commonIds)
+                // Like the group list overload, the ids are deduplicated, so a repeated id is read once.
+                foreach (int commonId in commonIds.Distinct())
                 {
                     var group = _activityReportCache.GetCommonGroupByCommonId(commonId);
                     if (group == null)

@@ -1,11 +1,8 @@
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Media;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Profiling;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
-using Shared.Storage.Entities;
-using Shared.Storage.IconBuilder;
 using Shared.Storage.Reporting.CommonQueries;
 using System;
 using System.Collections.Generic;
@@ -130,12 +127,15 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
         {
           var reportIds = await GetReportIdsAsync(connection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
+          // A group cut from one batch can still rank among the top after merging, so a batch is
+          // only limited when it is the only one.
+          var batchMaxResultCount = reportIds.Length > 50 ? null : maxResultCount;
           foreach (var ids in reportIds.Batch(50))
           {
             var hourQueryByTableWithParameters = GetHourQueryByTableWithParameters(hourQueryByTable);
             using (Profiler.Task("GetTopGroupsSql"))
               connection.EnumerateValues(
-                  _activityDatabaseProvider.GetTopGroupsSql(ids, (byte)reportGroupType, maxResultCount, hourQueryByTableWithParameters.Item1, daysOfWeek, hoursOfDay, shiftDayStart),
+                  _activityDatabaseProvider.GetTopGroupsSql(ids, (byte)reportGroupType, batchMaxResultCount, hourQueryByTableWithParameters.Item1, daysOfWeek, hoursOfDay, shiftDayStart),
                   hourQueryByTableWithParameters.Item2)
                 .Each(r => totalSecondsByReportIds.Add(new KeyValuePair<int, long>(r[0].AsInt32(), r[1].AsInt64())));
           }
@@ -152,8 +152,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
         result = result.OrderByDescending(g => g.TotalHours).ToArray();
 
-        // The limit is applied again after merging the batches, because each batch query is capped
-        // on its own and the combined list can hold more than maxResultCount entries.
+        // The limit is applied after merging the batches.
         if (maxResultCount != null)
           result = result.OrderByDescending(g => g.TotalHours).Take(maxResultCount.Value).ToArray();
 

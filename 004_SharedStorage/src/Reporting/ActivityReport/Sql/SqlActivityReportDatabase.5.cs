@@ -1,17 +1,11 @@
-using Oblatix.ManicTime.Common.MainApi;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Enumerables;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Json;
-using Oblatix.ManicTime.Shared.Linq;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
-using ManicTime.Common.Storage;
 using ManicTime.Storage;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
-using Shared.Storage.Queries.Sql;
 using Shared.Storage.Reporting.CommonQueries;
 using Shared.Storage.Reporting.ReportQueries;
 using Shared.Storage.Sequences;
@@ -23,7 +17,6 @@ using System.Dynamic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Time.Common.System;
 
 namespace Shared.Storage.Reporting.ActivityReport.Sql
 {
@@ -74,10 +67,10 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 								shiftDayStart: shiftDayStart),
 							parameters: queryByTableWithParameters.Item2);
 
-						// Columns are report id, day, total seconds.
+						// Columns are common id, day, total seconds.
 						enumerable.Each(r =>
 							result.Add(new TimelineDayDbView(
-								reportId: r[0].AsInt32(),
+								commonId: r[0].AsInt32(),
 								day: new Oblatix.ManicTime.Shared.Date(r[1].AsDateTime()),
 								totalSeconds: r[2].AsInt32())));
 					}

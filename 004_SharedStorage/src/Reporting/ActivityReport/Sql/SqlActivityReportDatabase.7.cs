@@ -6,11 +6,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Profiling;
 using Shared.Storage.Databases;
-using Shared.Storage.Entities;
 
 namespace Shared.Storage.Reporting.ActivityReport.Sql
 {
@@ -183,7 +181,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             using (Profiler.Task($"UpdateActivityTimesByHourAsync"))
             {
                 var insertRows = activityTimeTableDeltas.Inserts
-                    .Select(t => DbRow.Create(reportId, t.Hour, t.CommonId, t.TotalSeconds))
+                    .Select(t => DbRow.Create(reportId, t.Hour, t.ActivityId))
                     .ToArray();
 
                 var deletionQueries = activityTimeTableDeltas.Deletions
@@ -191,11 +189,11 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                         _activityDatabaseProvider.ActivityTimeTableByHourDeleteSql(),
                         DbQueryParameter.Create("ReportId", reportId),
                         DbQueryParameter.Create("Hour", t.Hour),
-                        DbQueryParameter.Create("CommonId", t.CommonId)))
+                        DbQueryParameter.Create("ActivityId", t.ActivityId)))
                     .ToArray();
 
                 // Deletions run before inserts, so a row removed and added again for the same hour
-                // and common id is written without the old row still present.
+                // and activity is written without the old row still present.
                 if (deletionQueries.Any())
                 {
                     using (Profiler.Task("DeleteActivityTimeByHour"))

@@ -1,10 +1,9 @@
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Shared.Storage.Databases;
 using Shared.Storage.DatabaseVersioning;
-using Shared.Storage.Extensions;
 using Shared.Storage.Reporting.Sql;
 using System;
 using System.Collections.Generic;

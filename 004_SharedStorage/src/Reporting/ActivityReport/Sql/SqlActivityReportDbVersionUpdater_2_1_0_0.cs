@@ -1,11 +1,10 @@
 using System;
 using System.Linq;
-using Finkit.ManicTime.Shared;
+using Oblatix.ManicTime.Shared;
 using Shared.Storage.Databases;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.DatabaseVersioning;
-using Shared.Storage.Databases.Sqlite;
 
 namespace Shared.Storage.Reporting.ActivityReport.Sql
 {

@@ -4,7 +4,6 @@ using Shared.Storage.Databases;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.DatabaseVersioning;
-using Shared.Storage.Databases.Sqlite;
 
 namespace Shared.Storage.Reporting.ActivityReport.Sql
 {

@@ -1,14 +1,13 @@
 using System;
 using System.Dynamic;
 using System.Linq;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Helpers;
 using Newtonsoft.Json;
 using Shared.Storage.Databases;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.DatabaseVersioning;
-using Shared.Storage.Databases.Sqlite;
 
 namespace Shared.Storage.Reporting.ActivityReport.Sql
 {

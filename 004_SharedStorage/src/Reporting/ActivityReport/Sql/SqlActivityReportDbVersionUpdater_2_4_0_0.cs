@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Helpers;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.DatabaseVersioning;

@@ -16,5 +16,13 @@ namespace Oblatix.ManicTime.Shared.Helpers
         {
             return value.EndsWith(end, StringComparison.Ordinal) ? value.Substring(0, value.Length - end.Length) : value;
         }
+
+        /// <summary>
+        /// The first length characters, or the whole text when it is shorter.
+        /// </summary>
+        public static string Left(this string value, int length)
+        {
+            return value.Length <= length ? value : value.Substring(0, length);
+        }
     }
 }

@@ -11,9 +11,10 @@ using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Json;
 using Shared.Storage.Databases;
+using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.Sequences;
 
-namespace Shared.Storage.DocumentDb.Sql
+namespace Shared.Storage.DocumentDb
 {
     /// <summary>
     /// JSON documents in the Document table, one row per type and id, each with a timestamp for

@@ -1,0 +1,9 @@
+using System;
+
+namespace Oblatix.ManicTime.Shared
+{
+    public static class Clock
+    {
+        public static DateTime DateTimeUtcNow() => DateTime.UtcNow;
+    }
+}

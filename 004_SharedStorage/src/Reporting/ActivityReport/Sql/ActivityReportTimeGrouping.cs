@@ -1,0 +1,8 @@
+namespace Shared.Storage.Reporting.ActivityReport.Sql
+{
+    public enum ActivityReportTimeGrouping
+    {
+        Day,
+        Year
+    }
+}

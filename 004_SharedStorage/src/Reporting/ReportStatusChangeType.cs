@@ -1,0 +1,10 @@
+namespace Shared.Storage.Reporting
+{
+    public enum ReportStatusChangeType
+    {
+        ReportGeneratorStarted,
+        ReportGeneratorStopped,
+        ReportGeneratorError,
+        ReportError
+    }
+}

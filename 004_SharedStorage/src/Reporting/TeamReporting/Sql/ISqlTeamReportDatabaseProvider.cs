@@ -1,0 +1,7 @@
+using Shared.Storage.Databases;
+
+namespace Shared.Storage.Reporting.TeamReporting.Sql;
+
+public interface ISqlTeamReportDatabaseProvider {
+  DbTable TeamTable { get; }
+}
