@@ -4,6 +4,18 @@ using Autofac;
 using Oblatix.ManicTime.Shared.DeviceInformation;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Shared.Storage.Categories;
+using Shared.Storage.DocumentDb;
+using Shared.Storage.DocumentDb.Sql;
+using Shared.Storage.Reporting;
+using Shared.Storage.Reporting.ActivityReport;
+using Shared.Storage.Reporting.ActivityReport.Sql;
+using Shared.Storage.Reporting.CategoryReporting.Sql;
+using Shared.Storage.Reporting.CommonQueries;
+using Shared.Storage.Reporting.EnvironmentReporting.Sql;
+using Shared.Storage.Reporting.Sql;
+using Shared.Storage.Reporting.TeamReporting.Sql;
+using Shared.Storage.Reporting.UserReporting.Sql;
+using Shared.Storage.Sequences;
 using Shared.Storage.Teams;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.Caching;
@@ -35,6 +47,33 @@ namespace Shared.Storage
             builder.RegisterType<TeamDatabase>().SingleInstance();
             builder.RegisterType<TeamCache>().SingleInstance();
             builder.RegisterType<TeamCacheRefreshService>().As<IStartupService>().SingleInstance();
+        }
+
+        /// <summary>
+        /// Registers the report generators and the report database's stores. The database type's
+        /// service provider registers the report database's connection and SQL
+        /// (ISqlActivityReportDatabaseProvider, ISqlDocumentDatabaseProvider, ISqlSequence).
+        /// </summary>
+        public static void RegisterReports(this ContainerBuilder builder)
+        {
+            const string tablePrefix = "Ar_";
+            builder.RegisterType<ReportGeneratorRegistry>().SingleInstance();
+            builder.RegisterType<ReportGarbageCollector>().SingleInstance();
+            builder.RegisterType<ReportUpdateController>().SingleInstance();
+            builder.RegisterType<ReportUpdateService>().As<IStartupService>().SingleInstance();
+            builder.RegisterType<ReportService>().SingleInstance();
+            builder.RegisterType<ActivityReportGenerator>().SingleInstance();
+            builder.RegisterType<SqlActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
+            builder.RegisterType<SqlReportingDatabase>().SingleInstance();
+            builder.RegisterType<SqlEntityReportCache>().AsSelf().As<IObservable<ReportSaved>>().SingleInstance();
+            builder.RegisterType<SqlActivityReportCache>().SingleInstance();
+            builder.RegisterType<CommonReportingQueries>().SingleInstance();
+            builder.Register(c => new SqlDocumentDatabase(c.Resolve<ISqlDocumentDatabaseProvider>(), c.Resolve<ISqlSequence>())).SingleInstance();
+            builder.RegisterInstance(new SqlEntityReportDatabaseProvider(tablePrefix)).As<ISqlEntityReportDatabaseProvider>();
+            builder.RegisterInstance(new SqlUserReportDatabaseProvider(tablePrefix)).As<ISqlUserReportDatabaseProvider>();
+            builder.RegisterInstance(new SqlTeamReportDatabaseProvider(tablePrefix)).As<ISqlTeamReportDatabaseProvider>();
+            builder.RegisterInstance(new SqlCategoryReportDatabaseProvider(tablePrefix)).As<ISqlCategoryReportDatabaseProvider>();
+            builder.RegisterInstance(new SqlEnvironmentReportDatabaseProvider(tablePrefix)).As<ISqlEnvironmentReportDatabaseProvider>();
         }
     }
 }
