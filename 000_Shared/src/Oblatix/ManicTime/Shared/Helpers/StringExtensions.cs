@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Oblatix.ManicTime.Shared.Helpers
 {
@@ -15,6 +16,15 @@ namespace Oblatix.ManicTime.Shared.Helpers
         public static string RemoveEnd(this string value, string end)
         {
             return value.EndsWith(end, StringComparison.Ordinal) ? value.Substring(0, value.Length - end.Length) : value;
+        }
+
+        /// <summary>
+        /// The date written as yyyy-MM-dd, e.g. "2024-06-01"; any other text throws a
+        /// FormatException.
+        /// </summary>
+        public static Date ToDate(this string text)
+        {
+            return new Date(DateTime.ParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture));
         }
     }
 }
