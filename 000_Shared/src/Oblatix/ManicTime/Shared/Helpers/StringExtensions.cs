@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Oblatix.ManicTime.Shared.Helpers
 {
@@ -23,6 +24,15 @@ namespace Oblatix.ManicTime.Shared.Helpers
         public static string Left(this string value, int length)
         {
             return value.Length <= length ? value : value.Substring(0, length);
+        }
+
+        /// <summary>
+        /// The date written as yyyy-MM-dd, e.g. "2024-06-01"; any other text throws a
+        /// FormatException.
+        /// </summary>
+        public static Date ToDate(this string text)
+        {
+            return new Date(DateTime.ParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture));
         }
     }
 }
