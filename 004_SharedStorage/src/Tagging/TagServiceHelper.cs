@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Tags;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Tags;
 using ManicTime.Storage;
 using Shared.Storage.Reporting;
 using Shared.Storage.Timelines.ChangeLogs;

@@ -143,7 +143,7 @@ namespace Shared.Storage.TimelineEntities
          var originalValues = new Dictionary<int, int>();
 
          var undoChanges = new List<Change>();
-         var entityId = timeline.EntityId;
+         var entityId = changes.Timeline.EntityId;
 
          // Walking newest-first means a later change is undone before the earlier change it built
          // on.
@@ -153,8 +153,8 @@ namespace Shared.Storage.TimelineEntities
             Change undoChange;
             if (change.ChangeType == ChangeType.Delete)
             {
-               // Undoing a delete recreates the entity under a new id from timeline.EntityId
-               // upward. For example, with EntityId 40, two undone deletes produce ids 41 and 42.
+               // Undoing a delete recreates the entity under a new id from the stored timeline's
+               // EntityId upward. For example, with EntityId 40, two undone deletes produce ids 41 and 42.
                undoChange = new Change(changeId = changeId.Next(), ChangeType.New, change.EntityType, ++entityId, EntityValues.Empty, newValues, true, change.CreatedUtcTime);
                // Records the old-to-new id mapping so that UpdateEntityIds can rewrite references
                // to the deleted entity in changes undone later. Add throws if the same entity id
@@ -164,9 +164,10 @@ namespace Shared.Storage.TimelineEntities
             else
             {
                var oldValues = change.OldValues.UpdateEntityIds(timeline.Schema.EntityTypes[change.EntityType], originalValues);
-               // The change is rebuilt with the remapped old values so that CreateUndo restores
-               // values that point at the recreated ids.
-               var priorChange = new Change(change.ChangeId, change.ChangeType, change.EntityType, change.EntityId, oldValues, newValues, false, change.CreatedUtcTime);
+               // The change is rebuilt with the remapped old values, and on the new id of an entity
+               // recreated above, so that CreateUndo restores values that point at the recreated
+               // ids and reaches the entity as it now exists.
+               var priorChange = new Change(change.ChangeId, change.ChangeType, change.EntityType, originalValues.TryGetValue(change.EntityId, out var recreatedId) ? recreatedId : change.EntityId, oldValues, newValues, false, change.CreatedUtcTime);
                undoChange = priorChange.CreateUndo(changeId = changeId.Next());
             }
             undoChanges.Add(undoChange);

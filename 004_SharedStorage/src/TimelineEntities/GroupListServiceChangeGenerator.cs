@@ -1,10 +1,11 @@
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Helpers;
 using ManicTime.Storage;
 using Shared.Storage.Reporting;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
+using Schema = Shared.Storage.Timelines.ChangeLogs.Schema;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,13 +2,14 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Shared.DeviceInformation;
-using Finkit.ManicTime.Shared.SystemInformation;
+using Oblatix.ManicTime.Shared.DeviceInformation;
+using Oblatix.ManicTime.Shared.SystemInformation;
 using ManicTime.Storage;
 using Shared.Storage.Reporting;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
+using Schema = Shared.Storage.Timelines.ChangeLogs.Schema;
 
 namespace Shared.Storage.TimelineEntities
 {
@@ -222,13 +223,13 @@ namespace Shared.Storage.TimelineEntities
 
             if (entityType == Schema.EntityTypes.Folder)
             {
-                // Folders are loaded unfiltered and matched here by DeviceId, ignoring case;
-                // groups and group lists are filtered by the database.
+                // Folders are loaded unfiltered and matched here by key, ignoring case; groups
+                // and group lists are filtered by the database.
                 var folders = await _activityReportDatabase.EntityReportDatabase
                                                            .GetFoldersAsync(timeline.PublishKey, null, cancellationToken)
                                                            .ConfigureAwait(false);
 
-                changeIds = folders.Where(f => entityKeys.Contains(f.DeviceId, StringComparer.OrdinalIgnoreCase))
+                changeIds = folders.Where(f => entityKeys.Contains(f.Key, StringComparer.OrdinalIgnoreCase))
                                    .Select(f => f.CurrentChangeId).ToArray();
             }
 
