@@ -8,15 +8,18 @@ using Shared.Storage.DocumentDb;
 using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.Reporting;
 using Shared.Storage.Reporting.ActivityReport;
+using Shared.Storage.Reporting.ActivityReport.ActivityReader;
 using Shared.Storage.Reporting.ActivityReport.Sql;
 using Shared.Storage.Reporting.CategoryReporting.Sql;
 using Shared.Storage.Reporting.CommonQueries;
 using Shared.Storage.Reporting.EnvironmentReporting.Sql;
+using Shared.Storage.Reporting.ReportQueries.Tags;
 using Shared.Storage.Reporting.Sql;
 using Shared.Storage.Reporting.TeamReporting.Sql;
 using Shared.Storage.Reporting.UserReporting.Sql;
 using Shared.Storage.Sequences;
 using Shared.Storage.Teams;
+using Shared.Storage.TimelineEntities;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.Caching;
 using Shared.Storage.Timelines.Diagnostics;
@@ -74,6 +77,12 @@ namespace Shared.Storage
             builder.RegisterInstance(new SqlTeamReportDatabaseProvider(tablePrefix)).As<ISqlTeamReportDatabaseProvider>();
             builder.RegisterInstance(new SqlCategoryReportDatabaseProvider(tablePrefix)).As<ISqlCategoryReportDatabaseProvider>();
             builder.RegisterInstance(new SqlEnvironmentReportDatabaseProvider(tablePrefix)).As<ISqlEnvironmentReportDatabaseProvider>();
+            builder.RegisterType<TagReports>().SingleInstance();
+            builder.RegisterType<ActivityReader>().As<IActivityReader>().SingleInstance();
+            builder.RegisterType<TimelineEntityService>().SingleInstance();
+            builder.RegisterType<ActivityServiceChangeGenerator>().SingleInstance();
+            builder.RegisterType<GroupListServiceChangeGenerator>().SingleInstance();
+            builder.RegisterType<FolderReader>().SingleInstance();
         }
     }
 }
