@@ -2,23 +2,45 @@ using System;
 using System.IO;
 using System.Threading;
 using Autofac;
+using Npgsql;
 using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Shared;
 using Shared.Storage.DatabaseInitialization;
+using Xunit;
 
 namespace ManicTimeServer.Tests
 {
     /// <summary>
     /// The program's container, built by the program's own registration from settings over a data
-    /// folder of its own; Start initializes the databases as the host does.
+    /// folder of its own and, on PostgreSQL, a database of its own; Start initializes the
+    /// databases as the host does.
     /// </summary>
     public sealed class TestServer : IDisposable
     {
-        public TestServer(Action<DynamicSettings> configure = null, Action<ContainerBuilder> register = null)
+        /// <summary>
+        /// The database types storage tests run on.
+        /// </summary>
+        public static TheoryData<string> DatabaseTypes => new TheoryData<string> { "SQLite", "PostgreSql" };
+
+        /// <summary>
+        /// A PostgreSQL login that may create databases.
+        /// </summary>
+        public static string PostgreSqlConnectionString =>
+            Environment.GetEnvironmentVariable("TEST_POSTGRESQL_CONNECTION_STRING") ?? "Host=127.0.0.1;Port=5432;Username=mts;Password=mts;Database=postgres";
+
+        private readonly string _postgreSqlDatabase;
+
+        public TestServer(Action<DynamicSettings> configure = null, Action<ContainerBuilder> register = null, string databaseType = "SQLite")
         {
             DataDir = Path.Combine(Path.GetTempPath(), "mts-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataDir);
-            var settings = new DynamicSettings().Update("dataDir", DataDir);
+            var settings = new DynamicSettings().Update("dataDir", DataDir).Update("database.type", databaseType);
+            if (databaseType == "PostgreSql")
+            {
+                _postgreSqlDatabase = "mts_" + Guid.NewGuid().ToString("N");
+                ExecutePostgreSql($"create database {_postgreSqlDatabase}");
+                settings.Update("databases.Core.PostgreSql.connectionString", new NpgsqlConnectionStringBuilder(PostgreSqlConnectionString) { Database = _postgreSqlDatabase }.ConnectionString);
+            }
             configure?.Invoke(settings);
             AppSettings = new GlobalAppSettings();
             AppSettings.AddSource(new MemorySettingsSource(settings));
@@ -47,6 +69,19 @@ namespace ManicTimeServer.Tests
             Resolve<DatabaseInitializer>().UninitializeAsync(null, CancellationToken.None).GetAwaiter().GetResult();
             Container.Dispose();
             try { Directory.Delete(DataDir, true); } catch (IOException) { }
+            if (_postgreSqlDatabase != null)
+            {
+                NpgsqlConnection.ClearAllPools();
+                ExecutePostgreSql($"drop database {_postgreSqlDatabase} with (force)");
+            }
+        }
+
+        private static void ExecutePostgreSql(string sql)
+        {
+            using var connection = new NpgsqlConnection(PostgreSqlConnectionString);
+            connection.Open();
+            using var command = new NpgsqlCommand(sql, connection);
+            command.ExecuteNonQuery();
         }
     }
 }

@@ -17,7 +17,7 @@ namespace Shared.Storage.SQLite.DocumentDb
 			builder.RegisterType<SQLiteDocumentDatabaseProvider>().SingleInstance();
 			builder.RegisterType<SQLiteSequence>().AsSelf().As<ISqlSequence>().SingleInstance();
 			builder.RegisterDatabaseUpdater(getConnectionInfo, "Document",
-				new SqlScriptDatabaseVersionUpdater(new Version(1, 0, 0, 0), SQLiteDocumentDatabaseProvider.CreateScript));
+				new SqlScriptDatabaseVersionUpdater(new Version(1, 0, 0, 0), SqlDocumentDatabaseProvider.CreateScript));
 		}
 	}
 }

@@ -24,7 +24,7 @@ namespace Shared.Storage.PostgreSql.DatabaseInitialization
 
             // Uses a non-pooled database so schema work runs on its own connections.
             _database = databaseProvider.GetNonConnectionPooledDatabase(connectionInfo);
-            DatabaseKey = string.Format($"postgresql:{connectionInfo}");
+            DatabaseKey = $"postgresql:{connectionInfo}";
             DatabaseName = CreateDatabaseName(connectionInfo.ConnectionString);
         }
 

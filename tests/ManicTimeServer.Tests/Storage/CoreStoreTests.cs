@@ -20,10 +20,10 @@ namespace ManicTimeServer.Tests.Storage
 {
     public class CoreStoreTests
     {
-        [Fact]
-        public async Task AStoredTimelineReadsBackWithItsChangesInOrderAndWakesItsReaders()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task AStoredTimelineReadsBackWithItsChangesInOrderAndWakesItsReaders(string databaseType)
         {
-            using var server = new TestServer();
+            using var server = new TestServer(databaseType: databaseType);
             Assert.True(server.Start());
             var timelines = server.Resolve<ITimelineService>();
             var updated = server.Resolve<IObservable<TimelineCacheUpdated>>().FirstAsync().ToTask();
@@ -47,10 +47,10 @@ namespace ManicTimeServer.Tests.Storage
             await Assert.ThrowsAsync<DBConcurrencyException>(() => timelines.AddChangesAsync(NewTimeline("t1"), new Change[0], null, null, false, CancellationToken.None));
         }
 
-        [Fact]
-        public async Task ASubscriptionKeepsItsReaderPositionAndRefusesAStaleMove()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task ASubscriptionKeepsItsReaderPositionAndRefusesAStaleMove(string databaseType)
         {
-            using var server = new TestServer();
+            using var server = new TestServer(databaseType: databaseType);
             Assert.True(server.Start());
             var timelines = server.Resolve<ITimelineService>();
 
@@ -66,10 +66,10 @@ namespace ManicTimeServer.Tests.Storage
             Assert.NotEqual(created.Timestamp, moved.Timestamp);
         }
 
-        [Fact]
-        public async Task TheTeamCacheRefreshPicksUpStoredTeamsAndLaterSaves()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task TheTeamCacheRefreshPicksUpStoredTeamsAndLaterSaves(string databaseType)
         {
-            using var server = new TestServer();
+            using var server = new TestServer(databaseType: databaseType);
             Assert.True(server.Start());
             var teams = server.Resolve<TeamDatabase>();
             var first = await teams.SaveAsync(Team.CreateNew("First").AddMembers(new TeamMember(1, null)), CancellationToken.None);
@@ -85,10 +85,10 @@ namespace ManicTimeServer.Tests.Storage
             Assert.True(cache.Get(first.TeamId).Includes(1, "any device"));
         }
 
-        [Fact]
-        public async Task ServerSettingsHaveDefaultsUntilSettingsAreStored()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task ServerSettingsHaveDefaultsUntilSettingsAreStored(string databaseType)
         {
-            using var server = new TestServer();
+            using var server = new TestServer(databaseType: databaseType);
             Assert.True(server.Start());
             var settingsService = server.Resolve<IServerSettingsService>();
 
