@@ -95,8 +95,9 @@ namespace ManicTimeServer.Controllers
                     AuthenticationType = _appSettingsSnapshot.AuthenticationType()
                 };
 
+                // The page is for the users who hold AccessManager; everyone else gets 403.
                 var isAdministrator = await _authorizer.IsAuthorizedAsync(Operation.AccessManager, CancellationToken.None);
-                if (isAdministrator)
+                if (!isAdministrator)
                 {
                     return new StatusCodeResult(403);
                 }

@@ -4,16 +4,23 @@ using System.Linq;
 using System.Reactive.Subjects;
 using System.Reflection;
 using Autofac;
+using Microsoft.AspNetCore.Identity;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.Screenshots.Storage;
 using Oblatix.ManicTime.Shared.Screenshots.Storage.Store;
+using Oblatix.ManicTime.Server.Host;
+using Oblatix.ManicTime.Server.Links;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Server.Web;
 using Shared.Storage;
 using Shared.Storage.DatabaseInitialization;
 using Shared.Storage.Databases;
+using Shared.Storage.Reporting.CommonQueries;
+using Shared.Storage.Users;
 
 namespace Oblatix.ManicTime.Server.Hosting
 {
@@ -39,6 +46,14 @@ namespace Oblatix.ManicTime.Server.Hosting
             builder.RegisterType<DatabaseInitializer>().SingleInstance();
             builder.RegisterStorage();
             builder.RegisterType<ServerSettingsService>().As<IServerSettingsService>().SingleInstance();
+            builder.RegisterType<CommonReportingQueries>().SingleInstance();
+
+            // Per request (a request is a lifetime scope): the signed-in user and what it may do.
+            builder.RegisterType<RequestStore>().InstancePerLifetimeScope();
+            builder.RegisterType<Authorizer>().As<IAuthorizer>().InstancePerLifetimeScope();
+            builder.RegisterType<WebRequest>().As<IWebRequest>();
+            builder.RegisterType<Uris>().As<IUris>();
+            builder.RegisterInstance(new PasswordHasher<ServerUser>()).As<IPasswordHasher<ServerUser>>();
 
             RegisterScreenshotStorage(builder, snapshot.Get<string>(ScreenshotSettingsExtensions.StorageKey));
         }
