@@ -54,6 +54,7 @@ namespace Oblatix.ManicTime.Server.Hosting
             builder.RegisterType<WebRequest>().As<IWebRequest>();
             builder.RegisterType<Uris>().As<IUris>();
             builder.RegisterInstance(new PasswordHasher<ServerUser>()).As<IPasswordHasher<ServerUser>>();
+            builder.RegisterType<PasswordTokenDatabase>().SingleInstance();
 
             RegisterScreenshotStorage(builder, snapshot.Get<string>(ScreenshotSettingsExtensions.StorageKey));
         }
