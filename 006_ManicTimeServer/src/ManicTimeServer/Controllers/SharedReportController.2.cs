@@ -98,10 +98,13 @@ namespace ManicTimeServer.Controllers
                 return (IActionResult)new StatusCodeResult(403);
             }
 
-            // An unknown or missing groupBy falls back to daily totals.
+            // An unknown or missing groupBy, or a number, falls back to daily totals; None, which
+            // the tag report cannot group by, gives one total column as the table does.
             TagReportTotalBy totalBy;
-            if (!Enum.TryParse<TagReportTotalBy>(groupBy, out totalBy))
+            if (!Enum.TryParse<TagReportTotalBy>(groupBy, out totalBy) || !Enum.IsDefined(totalBy))
                 totalBy = TagReportTotalBy.Day;
+            if (totalBy == TagReportTotalBy.None)
+                totalBy = TagReportTotalBy.All;
             var fromDate = from.ToDate();
             var toDate = to.ToDate();
             // The query is built for specific tags with no user filter, so every timeline it

@@ -3,8 +3,6 @@ using Shared.Storage.Reporting.ReportQueries.Tags;
 using System;
 using System.Linq;
 using Oblatix.ManicTime.Server.Links;
-using Oblatix.ManicTime.Server.Models.Lightweight;
-using Oblatix.ManicTime.Server.Reports.TagReport;
 using Oblatix.ManicTime.Shared;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

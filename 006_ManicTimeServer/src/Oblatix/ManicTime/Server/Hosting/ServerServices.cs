@@ -11,7 +11,11 @@ using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.Screenshots.Storage;
 using Oblatix.ManicTime.Shared.Screenshots.Storage.Store;
+using Oblatix.ManicTime.Server.Handlers.WebSite.Analytics;
+using Oblatix.ManicTime.Server.Handlers.WebSite.Analytics.TimeSheet;
 using Oblatix.ManicTime.Server.Host;
+using Oblatix.ManicTime.Server.SharedReports;
+using Oblatix.ManicTime.Shared.ManicTimeGrammar;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
@@ -55,6 +59,10 @@ namespace Oblatix.ManicTime.Server.Hosting
             builder.RegisterType<Uris>().As<IUris>();
             builder.RegisterInstance(new PasswordHasher<ServerUser>()).As<IPasswordHasher<ServerUser>>();
             builder.RegisterType<PasswordTokenDatabase>().SingleInstance();
+            builder.RegisterType<SharedReportsDatabase>().SingleInstance();
+            builder.RegisterType<AnalyticsService>().SingleInstance();
+            builder.RegisterType<MTGrammarWrapper>().SingleInstance();
+            builder.RegisterType<TimeSheetActivityReader>().SingleInstance();
 
             RegisterScreenshotStorage(builder, snapshot.Get<string>(ScreenshotSettingsExtensions.StorageKey));
         }
