@@ -1,0 +1,59 @@
+using System;
+using Autofac;
+using Oblatix.ManicTime.Shared;
+using Shared.Storage.DatabaseInitialization.Sql;
+using Shared.Storage.Databases;
+using Shared.Storage.Databases.Sql;
+using Shared.Storage.DocumentDb;
+using Shared.Storage.DocumentDb.Sql;
+using Shared.Storage.MsSql.DatabaseInitialization;
+using Shared.Storage.MsSql.DatabaseRegistry;
+using Shared.Storage.Sequences;
+
+namespace Shared.Storage.MsSql
+{
+	/// <summary>
+	/// The core database on MS SQL Server (databases.Core.MsSql.connectionString). The database
+	/// must exist; its tables are created and upgraded at start.
+	/// </summary>
+	[DatabaseServiceProvider("MsSql", "Document")]
+	public class MsSqlDocumentDatabaseServiceProvider : IDatabaseServiceProvider
+	{
+		public const string CreateScript =
+			"create table Sequence(Name nvarchar(400) not null primary key, Value int not null);" +
+			"create table Document(DocumentType varchar(100) not null, Id nvarchar(400) not null, Timestamp varchar(50) null, Data nvarchar(max) not null, primary key(DocumentType, Id));" +
+			"create table TimelineChange(TimelineKey nvarchar(100) not null, Sequence int not null, RandomValue int not null, ChangeType int not null, " +
+			"EntityType varchar(50) not null, EntityId int not null, OldValues nvarchar(max) not null, NewValues nvarchar(max) not null, IsUndo int not null, CreatedUtcTime datetime2 not null, " +
+			"primary key(TimelineKey, Sequence));" +
+			"create index IX_TimelineChange_Entity on TimelineChange(TimelineKey, EntityType, EntityId);";
+
+		public void RegisterServices(ContainerBuilder builder)
+		{
+			builder.RegisterType<MsSqlDatabaseProvider>().AsSelf().As<ISqlDatabaseProvider>().SingleInstance();
+			builder.RegisterType<MsSqlDatabaseUpdateProviderFactory>().SingleInstance();
+			builder.RegisterType<MsSqlDatabaseRegistryTableProvider>().SingleInstance();
+			builder.RegisterType<MsSqlSequence>().As<ISqlSequence>().SingleInstance();
+			builder.RegisterType<SqlDocumentDatabaseProvider>().As<ISqlDocumentDatabaseProvider>().SingleInstance();
+			builder.Register(c => new DocumentDatabase(
+					c.Resolve<MsSqlDatabaseProvider>(),
+					new SqlDocumentDatabase(c.Resolve<ISqlDocumentDatabaseProvider>(), c.Resolve<ISqlSequence>()),
+					GetConnectionInfo(c, "Core")))
+				.SingleInstance();
+			builder.RegisterSqlDatabaseUpdater<MsSqlDatabaseUpdateProviderFactory, MsSqlDatabaseRegistryTableProvider>(
+				c => GetConnectionInfo(c, "Core"), "Document",
+				new SqlScriptDatabaseVersionUpdater(new Version(1, 0, 0, 0), CreateScript));
+		}
+
+		/// <summary>
+		/// The connection string of the database from settings; the reports database defaults to
+		/// the core database.
+		/// </summary>
+		public static SqlConnectionInfo GetConnectionInfo(IComponentContext context, string databaseName)
+		{
+			var settings = context.Resolve<IGlobalAppSettingsSnapshot>();
+			var connectionString = settings.GetConnectionString(databaseName, "MsSql") ?? settings.GetConnectionString("Core", "MsSql")
+				?? throw new InvalidOperationException("Setting databases.Core.MsSql.connectionString is required.");
+			return new SqlConnectionInfo(connectionString, null);
+		}
+	}
+}
