@@ -7,6 +7,7 @@ using Oblatix.ManicTime.Shared.Helpers;
 using Shared.Storage.DatabaseBackup;
 using Shared.Storage.DatabaseEncryption;
 using Shared.Storage.DatabaseInitialization.Sql;
+using Shared.Storage.Databases.Sql;
 using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.Sequences;
 using Shared.Storage.SQLite.DatabaseBackup;
@@ -56,7 +57,7 @@ namespace Shared.Storage.SQLite
 			{
 				builder.RegisterType(platformSqliteDatabaseEncryptionServiceType).As<IDatabaseEncryptionService>().SingleInstance();
 			}
-			builder.RegisterType<SQLiteDatabaseProvider>().SingleInstance();
+			builder.RegisterType<SQLiteDatabaseProvider>().AsSelf().As<ISqlDatabaseProvider>().SingleInstance();
 			builder.RegisterType<SQLiteDatabaseUpdateProviderFactory>().SingleInstance();
 			builder.RegisterType<DatabaseRegistry.SQLiteDatabaseRegistryTableProvider>().SingleInstance();
 		}

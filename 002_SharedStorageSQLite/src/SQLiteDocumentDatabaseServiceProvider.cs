@@ -17,6 +17,7 @@ namespace Shared.Storage.SQLite
 			// next line only has to exist by the time the database is resolved.
 			builder.RegisterSQLiteDocumentDatabase(c => c.Resolve<SqLiteDocumentDatabaseConnectionInfoProvider>().ConnectionInfo);
 			builder.RegisterType<SqLiteDocumentDatabaseConnectionInfoProvider>().SingleInstance();
+			builder.RegisterSQLiteActivityReportDatabase();
 			builder
 				.Register(c => new DocumentDatabase(
 					c.Resolve<SQLiteDatabaseProvider>(),

@@ -38,6 +38,7 @@ namespace Oblatix.ManicTime.Server.Hosting
             ((IDatabaseServiceProvider)Activator.CreateInstance(databaseServiceProvider)).RegisterServices(builder);
             builder.RegisterType<DatabaseInitializer>().SingleInstance();
             builder.RegisterStorage();
+            builder.RegisterReports();
             builder.RegisterType<ServerSettingsService>().As<IServerSettingsService>().SingleInstance();
 
             RegisterScreenshotStorage(builder, snapshot.Get<string>(ScreenshotSettingsExtensions.StorageKey));
