@@ -49,6 +49,7 @@ namespace Oblatix.ManicTime.Server.Hosting
             ((IDatabaseServiceProvider)Activator.CreateInstance(databaseServiceProvider)).RegisterServices(builder);
             builder.RegisterType<DatabaseInitializer>().SingleInstance();
             builder.RegisterStorage();
+            builder.RegisterReports();
             builder.RegisterType<ServerSettingsService>().As<IServerSettingsService>().SingleInstance();
             builder.RegisterType<CommonReportingQueries>().SingleInstance();
 
