@@ -9,7 +9,6 @@ using Oblatix.ManicTime.Shared.Helpers;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.DocumentDb;
-using Shared.Storage.DocumentDb;
 
 namespace Shared.Storage.Reporting.Sql
 {

@@ -23,7 +23,6 @@ using Oblatix.ManicTime.Server.Web;
 using Shared.Storage;
 using Shared.Storage.DatabaseInitialization;
 using Shared.Storage.Databases;
-using Shared.Storage.Reporting.CommonQueries;
 using Shared.Storage.Users;
 
 namespace Oblatix.ManicTime.Server.Hosting
@@ -51,7 +50,6 @@ namespace Oblatix.ManicTime.Server.Hosting
             builder.RegisterStorage();
             builder.RegisterReports();
             builder.RegisterType<ServerSettingsService>().As<IServerSettingsService>().SingleInstance();
-            builder.RegisterType<CommonReportingQueries>().SingleInstance();
 
             // Per request (a request is a lifetime scope): the signed-in user and what it may do.
             builder.RegisterType<RequestStore>().InstancePerLifetimeScope();
