@@ -29,6 +29,7 @@ namespace ManicTimeServer.Tests.Web
             configure?.Invoke(settings);
             var appSettings = new GlobalAppSettings();
             appSettings.AddSource(new MemorySettingsSource(settings));
+            appSettings.SetDefaultSource(new MemorySettingsSource(new DynamicSettings().Update("activityReport.enabled", "true")));
             _host = new WebHostController(appSettings, () => TimeSpan.Zero);
             Client = new HttpClient { BaseAddress = new Uri(_host.Start<ServerStartup>(true, new ServerStartupArguments(new string[0]), CancellationToken.None)) };
         }

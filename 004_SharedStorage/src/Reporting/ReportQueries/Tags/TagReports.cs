@@ -97,10 +97,11 @@ namespace Shared.Storage.Reporting.ReportQueries.Tags
 				}
 
 				Dictionary<int, ActivityReportCommonGroupList> groupLists;
+				// Tag lists are stored as Tag; the start tags select among them by key prefix.
 				if (!string.IsNullOrEmpty(query.StartTags))
 				{
 					var gls = await _activityReportDatabase
-						.GetCommonGroupListsAsync(ReportGroupType.StartTags, query.StartTags,
+						.GetCommonGroupListsAsync(ReportGroupType.Tag, query.StartTags,
 							cancellationToken).ConfigureAwait(false);
 					groupLists = gls.ToDictionary(gl => gl.CommonId);
 				}
