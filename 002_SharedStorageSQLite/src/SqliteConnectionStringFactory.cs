@@ -7,8 +7,9 @@ namespace Shared.Storage.Sqlite
         public string CreateConnectionString(string databasePath, string password = "", bool createIfNotExists = false)
         {
             // When createIfNotExists is false, Mode=ReadWrite makes opening a missing file fail
-            // instead of creating it. The password parameter is not used here.
-            return $@"Data Source={Path.GetFullPath(databasePath)}{string.Format("{0}", createIfNotExists ? "" : ";Mode=ReadWrite")}";
+            // instead of creating it. The password parameter is not used here. Pooling is off: a
+            // pooled handle would stay on a file that a backup, upgrade or password change moves.
+            return $@"Data Source={Path.GetFullPath(databasePath)}{string.Format("{0}", createIfNotExists ? "" : ";Mode=ReadWrite")};Pooling=False";
         }
     }
 }

@@ -61,6 +61,7 @@ namespace ManicTimeServer.Tests
 
         public bool Start()
         {
+            Directory.CreateDirectory(AppSettings.GetSnapshot().TempDir());
             return Resolve<DatabaseInitializer>().InitializeAsync(null, CancellationToken.None).GetAwaiter().GetResult();
         }
 

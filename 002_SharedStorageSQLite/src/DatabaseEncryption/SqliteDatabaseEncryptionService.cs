@@ -144,7 +144,7 @@ namespace Shared.Storage.Sqlite.DatabaseEncryption
                 {
                     //from no password to password
                     //and from password to no password
-                    var tempDbPath = Path.Combine(tempDir, PathGenerator.GetNextFreeFilePath(Path.GetFileName(databasePath), ".pwdtemp"));
+                    var tempDbPath = PathGenerator.GetNextFreeFilePath(Path.Combine(tempDir, Path.GetFileName(databasePath)), ".pwdtemp");
                     try
                     {
                         await CreateEmptyDatabaseAsync(tempDbPath, newPassword, cancellationToken).ConfigureAwait(false);
@@ -192,7 +192,7 @@ namespace Shared.Storage.Sqlite.DatabaseEncryption
         {
             // Same swap pattern as the upgrade: park the original, move the new file in, restore
             // the original on failure. Unlike the upgrade, the parked copy is deleted on success.
-            var originalTempPath = Path.Combine(tempDir, PathGenerator.GetNextFreeFilePath(Path.GetFileName(path), ".replacetemp"));
+            var originalTempPath = PathGenerator.GetNextFreeFilePath(Path.Combine(tempDir, Path.GetFileName(path)), ".replacetemp");
             File.Move(path, originalTempPath);
             try
             {

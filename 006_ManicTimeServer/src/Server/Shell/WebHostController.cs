@@ -74,6 +74,7 @@ namespace Server.Shell
                 Environment.Exit(0);
             });
             Directory.CreateDirectory(snapshot.DataDir());
+            Directory.CreateDirectory(snapshot.TempDir());
             var retryInterval = snapshot.Get<int?>("database.connectionRetryInterval");
             if (!Services.GetRequiredService<DatabaseInitializer>()
                     .InitializeAsync(retryInterval == null ? (TimeSpan?)null : TimeSpan.FromSeconds(retryInterval.Value), cancellationToken)
