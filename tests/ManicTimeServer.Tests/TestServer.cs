@@ -36,11 +36,7 @@ namespace ManicTimeServer.Tests
             Directory.CreateDirectory(DataDir);
             var settings = new DynamicSettings().Update("dataDir", DataDir).Update("database.type", databaseType);
             if (databaseType == "PostgreSql")
-            {
-                _postgreSqlDatabase = "mts_" + Guid.NewGuid().ToString("N");
-                ExecutePostgreSql($"create database {_postgreSqlDatabase}");
-                settings.Update("databases.Core.PostgreSql.connectionString", new NpgsqlConnectionStringBuilder(PostgreSqlConnectionString) { Database = _postgreSqlDatabase }.ConnectionString);
-            }
+                _postgreSqlDatabase = CreatePostgreSqlDatabase(settings);
             configure?.Invoke(settings);
             AppSettings = new GlobalAppSettings();
             AppSettings.AddSource(new MemorySettingsSource(settings));
@@ -71,10 +67,25 @@ namespace ManicTimeServer.Tests
             Container.Dispose();
             try { Directory.Delete(DataDir, true); } catch (IOException) { }
             if (_postgreSqlDatabase != null)
-            {
-                NpgsqlConnection.ClearAllPools();
-                ExecutePostgreSql($"drop database {_postgreSqlDatabase} with (force)");
-            }
+                DropPostgreSqlDatabase(_postgreSqlDatabase);
+        }
+
+        /// <summary>
+        /// Points the settings at a new PostgreSQL database of their own and returns its name.
+        /// </summary>
+        public static string CreatePostgreSqlDatabase(DynamicSettings settings)
+        {
+            var database = "mts_" + Guid.NewGuid().ToString("N");
+            ExecutePostgreSql($"create database {database}");
+            settings.Update("database.type", "PostgreSql")
+                .Update("databases.Core.PostgreSql.connectionString", new NpgsqlConnectionStringBuilder(PostgreSqlConnectionString) { Database = database }.ConnectionString);
+            return database;
+        }
+
+        public static void DropPostgreSqlDatabase(string database)
+        {
+            NpgsqlConnection.ClearAllPools();
+            ExecutePostgreSql($"drop database {database} with (force)");
         }
 
         private static void ExecutePostgreSql(string sql)

@@ -5,18 +5,33 @@ using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.SQLite;
 using Shared.Storage.SQLite.DatabaseRegistry;
+using Shared.Storage.Databases.Sql;
+using Shared.Storage.PostgreSql;
+using Shared.Storage.PostgreSql.DatabaseRegistry;
+using Shared.Storage.Sequences;
 using Xunit;
 
 namespace ManicTimeServer.Tests.Databases
 {
     public class RegistryAndSequenceTests
     {
-        [Fact]
-        public async Task ARegistryChangeNamingAStaleTimestampIsRefused()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task ARegistryChangeNamingAStaleTimestampIsRefused(string databaseType)
         {
-            using var server = new TestServer();
+            using var server = new TestServer(databaseType: databaseType);
+            IDatabaseRegistryTableProvider provider;
+            if (databaseType == "PostgreSql")
+            {
+                // A registry table of another schema is not this database's, which start still creates.
+                using var setup = await server.Resolve<ISqlDatabaseProvider>().GetDatabase(PostgreSqlDocumentDatabaseServiceProvider.GetConnectionInfo(server.AppSettings.GetSnapshot(), "Core"))
+                    .OpenConnectionAsync(CancellationToken.None);
+                await setup.ExecuteNonQueryAsync("create schema other; create table other.Registry(x integer)");
+                provider = server.Resolve<PostgreSqlDatabaseRegistryTableProvider>();
+            }
+            else
+                provider = server.Resolve<SQLiteDatabaseRegistryTableProvider>();
             Assert.True(server.Start());
-            var registry = new DatabaseRegistryTable(server.Resolve<SQLiteDatabaseRegistryTableProvider>());
+            var registry = new DatabaseRegistryTable(provider);
             using var connection = await server.Resolve<DocumentDatabase>().Database.OpenConnectionAsync(CancellationToken.None);
 
             var created = await registry.SetAsync(connection, "Test/Key", "a", null, CancellationToken.None);
@@ -29,12 +44,12 @@ namespace ManicTimeServer.Tests.Databases
             Assert.Null(registry.GetByKey(connection, "Test/Key"));
         }
 
-        [Fact]
-        public async Task ASequenceReservesBlocksAndReturnsTheirFirstValue()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task ASequenceReservesBlocksAndReturnsTheirFirstValue(string databaseType)
         {
-            using var server = new TestServer();
+            using var server = new TestServer(databaseType: databaseType);
             Assert.True(server.Start());
-            var sequence = server.Resolve<SQLiteSequence>();
+            var sequence = databaseType == "SQLite" ? server.Resolve<SQLiteSequence>() : server.Resolve<ISqlSequence>();
             using var transaction = await server.Resolve<DocumentDatabase>().Database.StartTransactionAsync(CancellationToken.None);
 
             Assert.Equal(1, await sequence.GetNextValueAsync(transaction, "Test", 5, true, CancellationToken.None));

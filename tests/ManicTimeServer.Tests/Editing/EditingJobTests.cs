@@ -29,10 +29,10 @@ namespace ManicTimeServer.Tests.Editing
         private static readonly CancellationToken None = CancellationToken.None;
         private static readonly DateTime Day = new DateTime(2024, 3, 4);
 
-        [Fact]
-        public async Task ActivitiesAreUpdatedCutDeletedAndRepointed()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task ActivitiesAreUpdatedCutDeletedAndRepointed(string databaseType)
         {
-            await using var timeline = await EditedTimeline.StoreAsync(ChangeLogSchemas.Tag, TagChanges());
+            await using var timeline = await EditedTimeline.StoreAsync(databaseType, ChangeLogSchemas.Tag, TagChanges());
             var activities = timeline.Resolve<ActivityServiceChangeGenerator>();
 
             await timeline.EditAsync((t, next, _) => activities.UpdateActivitiesAsync(t, new Dictionary<int, EntityValues> { [20] = Values(("groupListId", 12)) }, next, None));
@@ -46,13 +46,13 @@ namespace ManicTimeServer.Tests.Editing
             Assert.Equal(new[] { "20|12|09:00|10:00", "21|10|10:00|10:30", "24|10|11:00|12:00" }, timeline.Activities());
         }
 
-        [Fact]
-        public async Task UndoRevertsATrailingRangeAndRecreatesDeletedEntitiesUnderNewIds()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task UndoRevertsATrailingRangeAndRecreatesDeletedEntitiesUnderNewIds(string databaseType)
         {
-            await using var timeline = await EditedTimeline.StoreAsync(ChangeLogSchemas.Tag, TagChanges());
+            await using var timeline = await EditedTimeline.StoreAsync(databaseType, ChangeLogSchemas.Tag, TagChanges());
             var activities = timeline.Resolve<ActivityServiceChangeGenerator>();
             var groupLists = timeline.Resolve<GroupListServiceChangeGenerator>();
-            const string ActivitiesWithGroups = "select substr(StartLocalTime, 12, 5), substr(EndLocalTime, 12, 5), l.GroupIds from Ar_Activity a join Ar_GroupList l on l.GroupListId = a.GroupListId order by StartLocalTime";
+            const string ActivitiesWithGroups = "select substr(cast(StartLocalTime as varchar(19)), 12, 5), substr(cast(EndLocalTime as varchar(19)), 12, 5), l.GroupIds from Ar_Activity a join Ar_GroupList l on l.GroupListId = a.GroupListId order by StartLocalTime";
             var before = timeline.Rows(ActivitiesWithGroups);
 
             var edit = await timeline.EditAsync(async (t, next, newId) => (await activities.UpdateActivitiesAsync(t, new Dictionary<int, EntityValues> { [21] = Values(Time(10, 11)) }, next, None))
@@ -67,10 +67,10 @@ namespace ManicTimeServer.Tests.Editing
             Assert.Empty(await timeline.EditAsync((t, _, _) => activities.CreateUndoChangesAsync(t, new RandomSequenceRange(edit.First().ChangeId, edit.Last().ChangeId), None)));
         }
 
-        [Fact]
-        public async Task GroupListsAreMergedOnlyWhenAskedAndUnusedOnesAreCleaned()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task GroupListsAreMergedOnlyWhenAskedAndUnusedOnesAreCleaned(string databaseType)
         {
-            await using var timeline = await EditedTimeline.StoreAsync(ChangeLogSchemas.Tag, TagChanges());
+            await using var timeline = await EditedTimeline.StoreAsync(databaseType, ChangeLogSchemas.Tag, TagChanges());
             var groupLists = timeline.Resolve<GroupListServiceChangeGenerator>();
 
             await Assert.ThrowsAsync<InvalidOperationException>(() => timeline.EditAsync((t, next, _) => groupLists.DeleteGroupListsAsync(t, new[] { 13 }, false, next, None)));
@@ -89,10 +89,10 @@ namespace ManicTimeServer.Tests.Editing
             Assert.Equal(new[] { "20|10|09:00|10:00", "22|10|13:00|14:00" }, timeline.Activities());
         }
 
-        [Fact]
-        public async Task SavedTagsBecomeActivitiesWithNewGroupsAndTheOldOnesAreCut()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task SavedTagsBecomeActivitiesWithNewGroupsAndTheOldOnesAreCut(string databaseType)
         {
-            await using var timeline = await EditedTimeline.StoreAsync(ChangeLogSchemas.Tag, TagChanges());
+            await using var timeline = await EditedTimeline.StoreAsync(databaseType, ChangeLogSchemas.Tag, TagChanges());
             var entities = timeline.Resolve<TimelineEntityService>();
             var report = timeline.Resolve<IActivityReportDatabase>().EntityReportDatabase;
 
@@ -110,10 +110,10 @@ namespace ManicTimeServer.Tests.Editing
             Assert.Equal(new[] { "D|D|[24]" }, timeline.Rows("select g.Key, l.Name, l.GroupIds from Ar_Group g join Ar_GroupList l on l.GroupListId = 25 where g.GroupId = 24"));
         }
 
-        [Fact]
-        public async Task FoldersAreReadOnceTheReportHasThemAndAreFoundByKey()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task FoldersAreReadOnceTheReportHasThemAndAreFoundByKey(string databaseType)
         {
-            await using var timeline = await EditedTimeline.StoreAsync(ChangeLogSchemas.Application, new[]
+            await using var timeline = await EditedTimeline.StoreAsync(databaseType, ChangeLogSchemas.Application, new[]
             {
                 Change.CreateNew(new RandomSequence(1, 1), EntityTypes.Folder, 1, Values(("key", "work"), ("name", "Work"), ("color", "f00"))),
                 Change.CreateNew(new RandomSequence(2, 1), EntityTypes.Folder, 2, Values(("key", "play"), ("name", "Play"), ("color", "0f0")))
@@ -126,10 +126,10 @@ namespace ManicTimeServer.Tests.Editing
             Assert.Equal(1, await timeline.Resolve<TimelineEntityService>().GetDuplicateKeyEntityIdAsync(timeline.Timeline, sameKey, None));
         }
 
-        [Fact]
-        public async Task TeamMembershipChangesReachTheTeamReport()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task TeamMembershipChangesReachTheTeamReport(string databaseType)
         {
-            await using var timeline = await EditedTimeline.StoreAsync(ChangeLogSchemas.Tag, TagChanges());
+            await using var timeline = await EditedTimeline.StoreAsync(databaseType, ChangeLogSchemas.Tag, TagChanges());
             var teams = timeline.Resolve<TeamDatabase>();
             const string Members = "select Name, Members from Ar_Team";
 
@@ -175,14 +175,19 @@ namespace ManicTimeServer.Tests.Editing
 
         private sealed class EditedTimeline : IAsyncDisposable
         {
-            private readonly TestServer _server = new TestServer();
+            private readonly TestServer _server;
             private IStartupService[] _services;
+
+            private EditedTimeline(string databaseType)
+            {
+                _server = new TestServer(databaseType: databaseType);
+            }
 
             public Timeline Timeline { get; private set; }
 
-            public static async Task<EditedTimeline> StoreAsync(ChangeLogSchema schema, Change[] changes, bool waitForReport = true)
+            public static async Task<EditedTimeline> StoreAsync(string databaseType, ChangeLogSchema schema, Change[] changes, bool waitForReport = true)
             {
-                var edited = new EditedTimeline();
+                var edited = new EditedTimeline(databaseType);
                 Assert.True(edited._server.Start());
                 edited._services = edited.Resolve<IEnumerable<IStartupService>>().ToArray();
                 foreach (var service in edited._services)
@@ -205,7 +210,7 @@ namespace ManicTimeServer.Tests.Editing
                 return changes;
             }
 
-            public string[] Activities() => Rows("select ActivityId, GroupListId, substr(StartLocalTime, 12, 5), substr(EndLocalTime, 12, 5) from Ar_Activity order by ActivityId");
+            public string[] Activities() => Rows("select ActivityId, GroupListId, substr(cast(StartLocalTime as varchar(19)), 12, 5), substr(cast(EndLocalTime as varchar(19)), 12, 5) from Ar_Activity order by ActivityId");
 
             public string[] Rows(string sql) => ActivityReportPipelineTests.Rows(_server, sql);
 

@@ -9,7 +9,7 @@ using Oblatix.ManicTime.Shared.StartupServices;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.Reporting;
 using Shared.Storage.Reporting.ActivityReport;
-using Shared.Storage.SQLite.Reporting.ActivityReport;
+using Shared.Storage.Reporting.ActivityReport.Sql;
 using Shared.Storage.Teams;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
@@ -24,10 +24,10 @@ namespace ManicTimeServer.Tests.Reports
     {
         private static readonly CancellationToken None = CancellationToken.None;
 
-        [Fact]
-        public async Task StoredTimelinesBecomeReportRowsAndFollowTheirUpdatesAndDeletes()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task StoredTimelinesBecomeReportRowsAndFollowTheirUpdatesAndDeletes(string databaseType)
         {
-            using var server = new TestServer();
+            using var server = new TestServer(databaseType: databaseType);
             Assert.True(server.Start());
             await server.Resolve<UserDatabase>().SaveUserAsync(new ServerUser { UserId = 1, UserKey = "u1", Username = "ann", Name = "Ann" }, None);
             await server.Resolve<TeamDatabase>().SaveAsync(Team.CreateNew("Team A"), None);
@@ -55,9 +55,9 @@ namespace ManicTimeServer.Tests.Reports
                 await WaitForAsync(server, "p-tags", Id(3), errors);
                 await WaitForAsync(server, "p-apps", Id(2), errors);
 
-                Assert.Equal(new[] { "Work|2|10:40" }, Rows(server, "select a.Name, a.GroupListId, substr(a.StartLocalTime, 12, 5) from Ar_Activity a join Report r on r.ReportId = a.ReportId where r.TimelinePublishKey = 'p-tags'"));
-                Assert.Equal(new[] { "10", "11", "12" }, Rows(server, "select substr(Hour, 12, 2) from Ar_ActivityByHour where ActivityId = 3 order by Hour"));
-                Assert.Equal(new[] { "10|1200", "11|3600", "12|900" }, Rows(server, "select substr(Hour, 12, 2), TotalSeconds from Ar_TagListByDay order by Hour"));
+                Assert.Equal(new[] { "Work|2|10:40" }, Rows(server, "select a.Name, a.GroupListId, substr(cast(a.StartLocalTime as varchar(19)), 12, 5) from Ar_Activity a join Report r on r.ReportId = a.ReportId where r.TimelinePublishKey = 'p-tags'"));
+                Assert.Equal(new[] { "10", "11", "12" }, Rows(server, "select substr(cast(Hour as varchar(19)), 12, 2) from Ar_ActivityByHour where ActivityId = 3 order by Hour"));
+                Assert.Equal(new[] { "10|1200", "11|3600", "12|900" }, Rows(server, "select substr(cast(Hour as varchar(19)), 12, 2), TotalSeconds from Ar_TagListByDay order by Hour"));
                 Assert.Equal(new[] { "WORK|Work" }, Rows(server, "select UpperKey, Name from Ar_CommonGroupList"));
                 Assert.Equal(new[] { "1800" }, Rows(server, "select TotalSeconds from Ar_ApplicationByDay"));
                 Assert.Equal(new[] { "App" }, Rows(server, "select g.Name from Ar_CommonGroup g join Ar_Activity a on a.CommonGroupId = g.CommonId"));
@@ -66,8 +66,8 @@ namespace ManicTimeServer.Tests.Reports
                 var moved = tagActivity.CreateUpdate(Id(4), Activity(11, 0, 11, 30, ("groupListId", 2)));
                 tags = await timelines.AddChangesAsync(tags, new[] { moved }, null, null, false, None);
                 await WaitForAsync(server, "p-tags", Id(4), errors);
-                Assert.Equal(new[] { "11" }, Rows(server, "select substr(Hour, 12, 2) from Ar_ActivityByHour where ActivityId = 3"));
-                Assert.Equal(new[] { "11|1800" }, Rows(server, "select substr(Hour, 12, 2), TotalSeconds from Ar_TagListByDay"));
+                Assert.Equal(new[] { "11" }, Rows(server, "select substr(cast(Hour as varchar(19)), 12, 2) from Ar_ActivityByHour where ActivityId = 3"));
+                Assert.Equal(new[] { "11|1800" }, Rows(server, "select substr(cast(Hour as varchar(19)), 12, 2), TotalSeconds from Ar_TagListByDay"));
 
                 await timelines.AddChangesAsync(tags, new[] { moved.CreateDelete(Id(5)) }, null, null, false, None);
                 await WaitForAsync(server, "p-tags", Id(5), errors);
@@ -82,9 +82,9 @@ namespace ManicTimeServer.Tests.Reports
 
         internal static string[] Rows(TestServer server, string sql)
         {
-            var database = server.Resolve<ISqlDatabaseProvider>().GetDatabase(server.Resolve<SQLiteActivityReportDatabaseProvider>().ConnectionInfo);
+            var database = server.Resolve<ISqlDatabaseProvider>().GetDatabase(server.Resolve<ISqlActivityReportDatabaseProvider>().ConnectionInfo);
             using var connection = database.OpenConnectionAsync(None).GetAwaiter().GetResult();
-            return connection.EnumerateValues(sql).Select(r => string.Join("|", r)).ToArray();
+            return connection.EnumerateValues(sql).Select(r => string.Join("|", r.Select(v => v is DateTime time ? time.ToString("yyyy-MM-dd HH:mm:ss") : v))).ToArray();
         }
 
         private static async Task WaitForAsync(TestServer server, string publishKey, RandomSequence lastChange, List<Exception> errors)

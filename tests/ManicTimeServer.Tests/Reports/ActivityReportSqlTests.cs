@@ -3,10 +3,13 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared;
+using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.Reporting;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Reporting.ReportQueries;
+using Shared.Storage.PostgreSql.Reporting.ActivityReport;
+using Shared.Storage.Reporting.ActivityReport.Sql;
 using Shared.Storage.SQLite.Reporting.ActivityReport;
 using Xunit;
 using static ManicTimeServer.Tests.Reports.ActivityReportPipelineTests;
@@ -17,10 +20,10 @@ namespace ManicTimeServer.Tests.Reports
     {
         private const string Report = "insert into Report(ReportId, ReportName, TimelinePublishKey, TimelineKey, Timestamp, IsDeleted) values";
 
-        [Fact]
-        public async Task QueryTimesAddUpPerBucketOfTheShiftedDay()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task QueryTimesAddUpPerBucketOfTheShiftedDay(string databaseType)
         {
-            using var server = new TestServer();
+            using var server = new TestServer(databaseType: databaseType);
             Assert.True(server.Start());
             // With the day starting at 4:00, Tuesday 2:00 still belongs to Monday and Monday 3:00 to Sunday.
             Exec(server, $"{Report}(1, 'ActivityReport', 'p1', 't1', '1.1', 0);" +
@@ -39,51 +42,52 @@ namespace ManicTimeServer.Tests.Reports
             Assert.Equal("=900", Totals(await Query(null, new[] { DayOfWeek.Monday })));
         }
 
-        [Fact]
-        public void TheHourRebuildOfVersion2_4GivesEveryHourOfEachActivityOnce()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public void TheHourRebuildOfVersion2_4GivesEveryHourOfEachActivityOnce(string databaseType)
         {
-            using var server = new TestServer();
+            using var server = new TestServer(databaseType: databaseType);
             Assert.True(server.Start());
             var day = new DateTime(2024, 3, 4);
             var activities = new[] { (10.67, 11.0), (10.67, 12.0), (10.0, 11.5), (10.0, 13.0), (10.67, 13.25), (9.5, 15.0), (12.0, 12.0) }
                 .Select((a, i) => (Id: i + 1, Start: day.AddHours(a.Item1), End: day.AddHours(a.Item2))).ToArray();
             Exec(server, "insert into Ar_Timeline(ReportId) values(1);" + string.Concat(activities.Select(a =>
-                $"insert into Ar_Activity(ReportId, ActivityId, StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime) values(1, {a.Id}, '{a.Start:yyyy-MM-dd HH:mm:ss}', '', '{a.End:yyyy-MM-dd HH:mm:ss}', '');")));
-            Exec(server, null, t => new SQLiteActivityReportDbVersionUpdater_2_4_0_0().Patch(t, "ActivityReport"));
+                $"insert into Ar_Activity(ReportId, ActivityId, StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime) values(1, {a.Id}, '{a.Start:yyyy-MM-dd HH:mm:ss}', '{a.Start:yyyy-MM-dd HH:mm:ss}', '{a.End:yyyy-MM-dd HH:mm:ss}', '{a.End:yyyy-MM-dd HH:mm:ss}');")));
+            SqlActivityReportDbVersionUpdater_2_4_0_0 updater = databaseType == "SQLite" ? new SQLiteActivityReportDbVersionUpdater_2_4_0_0() : new PostgreSqlActivityReportDbVersionUpdater_2_4_0_0();
+            Exec(server, null, t => updater.Patch(t, "ActivityReport"));
 
             var expected = activities.SelectMany(a => a.Start.StartHour().Through(a.End.EndHour()).Select(h => $"{a.Id}|{h.StartDateTime:yyyy-MM-dd HH:mm:ss}"));
             Assert.Equal(expected.OrderBy(r => r), Rows(server, "select ActivityId, Hour from Ar_ActivityByHour").OrderBy(r => r));
         }
 
-        [Fact]
-        public async Task GarbageCollectionRemovesADeletedReportsRowsAndUnusedCommonGroups()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task GarbageCollectionRemovesADeletedReportsRowsAndUnusedCommonGroups(string databaseType)
         {
-            using var server = new TestServer();
+            using var server = new TestServer(databaseType: databaseType);
             Assert.True(server.Start());
             Exec(server, $"{Report}(1, 'ActivityReport', 'gone', 't1', '1.1', 1), (2, 'ActivityReport', 'kept', 't2', '1.1', 0);" +
                 "with recursive n(i) as (select 1 union all select i + 1 from n where i < 1500) " +
-                "insert into Ar_ActivityByHour(ReportId, Hour, ActivityId) select r, '2024-03-04 10:00:00', i from n, (select 1 r union all select 2);" +
-                "insert into Ar_Activity(ReportId, ActivityId, StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime) values(1, 1, '', '', '', ''), (2, 1, '', '', '', '');" +
+                "insert into Ar_ActivityByHour(ReportId, Hour, ActivityId) select r, @Hour, i from n, (select 1 r union all select 2) reports;" +
+                "insert into Ar_Activity(ReportId, ActivityId, StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime) values(1, 1, @Hour, @Hour, @Hour, @Hour), (2, 1, @Hour, @Hour, @Hour, @Hour);" +
                 "insert into Ar_TagListByYear(ReportId, Hour, DayOfWeek, CommonId, TotalSeconds) values(1, '2024-01-01 10:00:00', 1, 5, 60), (2, '2024-01-01 10:00:00', 1, 6, 60);" +
                 "insert into Ar_Timeline(ReportId) values(1), (2);" +
                 "insert into Ar_Group(ReportId, GroupId, ReportGroupType, CommonId) values(1, 1, 1, 3), (2, 1, 1, 4);" +
                 "insert into Ar_CommonGroup(CommonId, ReportGroupType, KeyHash) values(3, 1, 'A'), (4, 1, 'B');" +
-                "insert into Ar_CommonGroupList(CommonId, ReportGroupType, KeyHash) values(5, 4, 'A'), (6, 4, 'B')");
+                "insert into Ar_CommonGroupList(CommonId, ReportGroupType, KeyHash) values(5, 4, 'A'), (6, 4, 'B')", null, DbQueryParameter.Create("Hour", new DateTime(2024, 3, 4, 10, 0, 0)));
 
             await server.Resolve<ActivityReportGenerator>().CollectGarbageAsync(CancellationToken.None);
 
             Assert.Equal(new[] { "2" }, Rows(server, "select ReportId from Report"));
             Assert.Equal(new[] { "2|1500|1|1|1|1|4|6" }, Rows(server, "select (select min(ReportId) from Ar_ActivityByHour), (select count(*) from Ar_ActivityByHour), " +
                 "(select count(*) from Ar_Activity), (select count(*) from Ar_TagListByYear), (select count(*) from Ar_Timeline), (select count(*) from Ar_Group), " +
-                "(select group_concat(CommonId) from Ar_CommonGroup), (select group_concat(CommonId) from Ar_CommonGroupList)"));
+                "(select min(CommonId) from Ar_CommonGroup), (select min(CommonId) from Ar_CommonGroupList)"));
         }
 
-        private static void Exec(TestServer server, string sql, Action<Shared.Storage.Databases.IDatabaseTransaction> action = null)
+        private static void Exec(TestServer server, string sql, Action<Shared.Storage.Databases.IDatabaseTransaction> action = null, params DbQueryParameter[] parameters)
         {
-            var database = server.Resolve<ISqlDatabaseProvider>().GetDatabase(server.Resolve<SQLiteActivityReportDatabaseProvider>().ConnectionInfo);
+            var database = server.Resolve<ISqlDatabaseProvider>().GetDatabase(server.Resolve<ISqlActivityReportDatabaseProvider>().ConnectionInfo);
             using var transaction = database.StartTransactionAsync(CancellationToken.None).GetAwaiter().GetResult();
             if (sql != null)
-                transaction.ExecuteNonQueryAsync(sql).GetAwaiter().GetResult();
+                transaction.ExecuteNonQueryAsync(sql, parameters, CancellationToken.None).GetAwaiter().GetResult();
             action?.Invoke(transaction);
             transaction.Commit();
         }

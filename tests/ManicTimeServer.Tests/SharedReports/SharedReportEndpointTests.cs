@@ -21,10 +21,10 @@ namespace ManicTimeServer.Tests.SharedReports
     {
         private const string Dates = "from=2024-03-04&to=2024-03-05";
 
-        [Fact]
-        public async Task TheSharedReportPageAndItsEndpointsShowTheTagsOfTheReport()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task TheSharedReportPageAndItsEndpointsShowTheTagsOfTheReport(string databaseType)
         {
-            using var server = new RunningServer();
+            using var server = new RunningServer(databaseType: databaseType);
             await StoreTagsAsync(server);
             var reports = server.Resolve<SharedReportsDatabase>();
             await reports.CreateSharedReportAsync(new SharedReport { Hash = "all", Name = "Project A <report>", TagCombinations = new[] { "Project A" } }, CancellationToken.None);

@@ -10,10 +10,10 @@ namespace ManicTimeServer.Tests.Web
 {
     public class HomeTests
     {
-        [Fact]
-        public async Task TheHomePageIsForSignedInUsersHoldingAccessManagerAndApiClientsGetTheirVersionsResource()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task TheHomePageIsForSignedInUsersHoldingAccessManagerAndApiClientsGetTheirVersionsResource(string databaseType)
         {
-            using var server = new RunningServer();
+            using var server = new RunningServer(databaseType: databaseType);
             await server.AddUserAsync("ann", "secret<1>", null, "accessmanager");
             await server.AddUserAsync("bob", "pw");
             await server.Resolve<ITimelineService>().AddChangesAsync(new Timeline { TimelineKey = "t1", PublishKey = "p1", Name = "t1", Schema = ChangeLogSchemas.Application, OwnerId = 1 }, new Change[0], null, null, false, CancellationToken.None);

@@ -12,11 +12,11 @@ namespace ManicTimeServer.Tests.Web
 {
     public class PasswordTests
     {
-        [Fact]
-        public async Task AResetMailLinksToTheSetPasswordPageWhoseFormSetsThePasswordSignInChecksOnce()
+        [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]
+        public async Task AResetMailLinksToTheSetPasswordPageWhoseFormSetsThePasswordSignInChecksOnce(string databaseType)
         {
             using var smtp = SimpleSmtpServer.Start(ServerProcess.FreePort());
-            using var server = await StartAsync(smtp, true);
+            using var server = await StartAsync(smtp, true, databaseType);
 
             Assert.Contains("var mailingEnabled =true;", await server.Client.GetStringAsync("/resetPassword"));
             Assert.Equal(HttpStatusCode.OK, (await Post(server, "/resetPassword", "username", "ANN")).StatusCode);
@@ -48,9 +48,9 @@ namespace ManicTimeServer.Tests.Web
             Assert.Equal(0, smtp.ReceivedEmailCount);
         }
 
-        private static async Task<RunningServer> StartAsync(SimpleSmtpServer smtp, bool mailingEnabled)
+        private static async Task<RunningServer> StartAsync(SimpleSmtpServer smtp, bool mailingEnabled, string databaseType = "SQLite")
         {
-            var server = new RunningServer();
+            var server = new RunningServer(databaseType: databaseType);
             await server.AddUserAsync("ann", null, "ann@example.test", "AccessManager");
             await server.Resolve<IServerSettingsService>().SaveAsync(new ServerSettings
             {

@@ -22,10 +22,13 @@ namespace ManicTimeServer.Tests.Web
     {
         private readonly WebHostController _host;
         private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "mts-" + Guid.NewGuid().ToString("N"));
+        private readonly string _postgreSqlDatabase;
 
-        public RunningServer(Action<DynamicSettings> configure = null)
+        public RunningServer(Action<DynamicSettings> configure = null, string databaseType = "SQLite")
         {
             var settings = new DynamicSettings().Update("dataDir", _dataDir).Update("server.url", $"http://127.0.0.1:{ServerProcess.FreePort()}");
+            if (databaseType == "PostgreSql")
+                _postgreSqlDatabase = TestServer.CreatePostgreSqlDatabase(settings);
             configure?.Invoke(settings);
             var appSettings = new GlobalAppSettings();
             appSettings.AddSource(new MemorySettingsSource(settings));
@@ -61,6 +64,8 @@ namespace ManicTimeServer.Tests.Web
             _host.Shutdown();
             Client.Dispose();
             try { Directory.Delete(_dataDir, true); } catch (IOException) { }
+            if (_postgreSqlDatabase != null)
+                TestServer.DropPostgreSqlDatabase(_postgreSqlDatabase);
         }
     }
 }
