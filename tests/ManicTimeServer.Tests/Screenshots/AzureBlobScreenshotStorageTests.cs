@@ -11,6 +11,7 @@ using Oblatix.ManicTime.Shared.Screenshots.Storage;
 using Oblatix.ManicTime.Shared.Screenshots.Storage.Observer;
 using Oblatix.ManicTime.Shared.Screenshots.Storage.Store;
 using Shared.ScreenshotStorage.AzureBlob.Blob.Container;
+using ManicTimeServer.Tests.Web;
 using Xunit;
 
 namespace ManicTimeServer.Tests.Screenshots
@@ -19,7 +20,7 @@ namespace ManicTimeServer.Tests.Screenshots
     /// Against Azurite: the connection string comes from SCREENSHOTS_STORAGE_CONNECTION_STRING, else
     /// the emulator's default account on 127.0.0.1:10000.
     /// </summary>
-    public class AzureBlobScreenshotStorageTests
+    public class AzureBlobScreenshotStorageTests : IDisposable
     {
         private static readonly CancellationToken None = CancellationToken.None;
         private static readonly DateTime Day = new DateTime(2020, 1, 31);
@@ -35,16 +36,22 @@ namespace ManicTimeServer.Tests.Screenshots
             return builder.Build();
         }
 
-        private async Task<(IScreenshotStorageProvider, ScreenshotStore)> StartAsync()
+        private RunningServer _server;
+
+        /// <summary>
+        /// The server, started as the program starts it, has the storage's container created.
+        /// </summary>
+        private Task<(IScreenshotStorageProvider, ScreenshotStore)> StartAsync()
         {
-            var container = Build(new DynamicSettings().Update("screenshots.storage", "AzureBlob").Update("screenshots.storageConnectionString",
+            _server = new RunningServer(s => s.Update("screenshots.storage", "AzureBlob").Update("screenshots.storageConnectionString",
                 Environment.GetEnvironmentVariable("SCREENSHOTS_STORAGE_CONNECTION_STRING") ?? "UseDevelopmentStorage=true"));
-            var storage = container.Resolve<IScreenshotStorageProvider>();
-            await storage.EstablishStorageEnvironmentAsync(None);
+            var storage = _server.Resolve<IScreenshotStorageProvider>();
             storage.ObserveScreenshotStorageEntityChanges().Subscribe(_changes.Add);
             storage.StartObservingScreenshotStorageEntityChanges(null);
-            return (storage, container.Resolve<ScreenshotStore>());
+            return Task.FromResult((storage, _server.Resolve<ScreenshotStore>()));
         }
+
+        public void Dispose() => _server?.Dispose();
 
         private Task SaveAsync(ScreenshotStore store, string path, int size = 3)
         {

@@ -14,6 +14,7 @@ using Microsoft.Extensions.Hosting;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Screenshots.Storage;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.StartupServices;
@@ -83,6 +84,9 @@ namespace Server.Shell
                 ConsoleWriter.Error("Databases could not be initialized.");
                 return string.Empty;
             }
+
+            // The screenshot storage named in settings gets the place it keeps its files in.
+            Services.GetService<IScreenshotStorageProvider>()?.EstablishStorageEnvironmentAsync(cancellationToken).GetAwaiter().GetResult();
 
             _startupServices = Services.GetRequiredService<IEnumerable<IStartupService>>().ToArray();
             foreach (var startupService in _startupServices)
