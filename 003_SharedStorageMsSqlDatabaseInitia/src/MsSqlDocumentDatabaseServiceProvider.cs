@@ -8,13 +8,17 @@ using Shared.Storage.DocumentDb;
 using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.MsSql.DatabaseInitialization;
 using Shared.Storage.MsSql.DatabaseRegistry;
+using Shared.Storage.MsSql.Reporting;
+using Shared.Storage.Reporting.ActivityReport.Sql;
+using Shared.Storage.Reporting.Sql;
 using Shared.Storage.Sequences;
 
 namespace Shared.Storage.MsSql
 {
 	/// <summary>
-	/// The core database on MS SQL Server (databases.Core.MsSql.connectionString). The database
-	/// must exist; its tables are created and upgraded at start.
+	/// The core and report databases on MS SQL Server (databases.Core.MsSql.connectionString,
+	/// databases.Reports.MsSql.connectionString). The databases must exist; their tables are
+	/// created and upgraded at start.
 	/// </summary>
 	[DatabaseServiceProvider("MsSql", "Document")]
 	public class MsSqlDocumentDatabaseServiceProvider : IDatabaseServiceProvider
@@ -37,20 +41,29 @@ namespace Shared.Storage.MsSql
 			builder.Register(c => new DocumentDatabase(
 					c.Resolve<MsSqlDatabaseProvider>(),
 					new SqlDocumentDatabase(c.Resolve<ISqlDocumentDatabaseProvider>(), c.Resolve<ISqlSequence>()),
-					GetConnectionInfo(c, "Core")))
+					GetConnectionInfo(c.Resolve<IGlobalAppSettingsSnapshot>(), "Core")))
 				.SingleInstance();
 			builder.RegisterSqlDatabaseUpdater<MsSqlDatabaseUpdateProviderFactory, MsSqlDatabaseRegistryTableProvider>(
-				c => GetConnectionInfo(c, "Core"), "Document",
+				c => GetConnectionInfo(c.Resolve<IGlobalAppSettingsSnapshot>(), "Core"), "Document",
 				new SqlScriptDatabaseVersionUpdater(new Version(1, 0, 0, 0), CreateScript));
+			builder.RegisterType<MsSqlActivityReportDatabaseProvider>().AsSelf().As<ISqlActivityReportDatabaseProvider>().SingleInstance();
+			builder.RegisterInstance(new MsSqlEntityReportDatabaseProvider("Ar_")).As<ISqlEntityReportDatabaseProvider>();
+			builder.RegisterSqlDatabaseUpdater<MsSqlDatabaseUpdateProviderFactory, MsSqlDatabaseRegistryTableProvider>(
+				c => c.Resolve<MsSqlActivityReportDatabaseProvider>().ConnectionInfo, "ActivityReport",
+				new MsSqlActivityReportDbVersionUpdater_2_0_0_0(),
+				new MsSqlActivityReportDbVersionUpdater_2_1_0_0(),
+				new MsSqlActivityReportDbVersionUpdater_2_2_0_0(),
+				new MsSqlActivityReportDbVersionUpdater_2_3_0_0(),
+				new MsSqlActivityReportDbVersionUpdater_2_3_1_0(),
+				new MsSqlActivityReportDbVersionUpdater_2_4_0_0());
 		}
 
 		/// <summary>
 		/// The connection string of the database from settings; the reports database defaults to
 		/// the core database.
 		/// </summary>
-		public static SqlConnectionInfo GetConnectionInfo(IComponentContext context, string databaseName)
+		public static SqlConnectionInfo GetConnectionInfo(IGlobalAppSettingsSnapshot settings, string databaseName)
 		{
-			var settings = context.Resolve<IGlobalAppSettingsSnapshot>();
 			var connectionString = settings.GetConnectionString(databaseName, "MsSql") ?? settings.GetConnectionString("Core", "MsSql")
 				?? throw new InvalidOperationException("Setting databases.Core.MsSql.connectionString is required.");
 			return new SqlConnectionInfo(connectionString, null);

@@ -72,7 +72,8 @@ namespace Shared.Storage
             builder.RegisterType<SqlActivityReportCache>().SingleInstance();
             builder.RegisterType<CommonReportingQueries>().SingleInstance();
             builder.Register(c => new SqlDocumentDatabase(c.Resolve<ISqlDocumentDatabaseProvider>(), c.Resolve<ISqlSequence>())).SingleInstance();
-            builder.RegisterInstance(new SqlEntityReportDatabaseProvider(tablePrefix)).As<ISqlEntityReportDatabaseProvider>();
+            // A database part that writes the Key column its own way registers its provider first.
+            builder.RegisterInstance(new SqlEntityReportDatabaseProvider(tablePrefix)).As<ISqlEntityReportDatabaseProvider>().PreserveExistingDefaults();
             builder.RegisterInstance(new SqlUserReportDatabaseProvider(tablePrefix)).As<ISqlUserReportDatabaseProvider>();
             builder.RegisterInstance(new SqlTeamReportDatabaseProvider(tablePrefix)).As<ISqlTeamReportDatabaseProvider>();
             builder.RegisterInstance(new SqlCategoryReportDatabaseProvider(tablePrefix)).As<ISqlCategoryReportDatabaseProvider>();

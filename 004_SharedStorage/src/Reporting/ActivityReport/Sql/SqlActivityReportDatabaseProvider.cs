@@ -242,8 +242,9 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 		public string GetQueryTimesSql(IEnumerable<int> reportIds, string selectColumn, string groupByColumn, Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> queryByTable,
 			int[] commonIds, int[] hoursOfDay, DayOfWeek[] daysOfWeek, int shiftDayStart)
 		{
-			return $"select sum(TotalSeconds), CommonId, {selectColumn ?? groupByColumn} from {GroupTimesSql(reportIds, (byte)ReportGroupType.Tag, queryByTable, shiftDayStart)}" +
-				$"{Filter(commonIds, hoursOfDay, daysOfWeek, shiftDayStart)} group by CommonId, {groupByColumn}";
+			// Grouped outside, as not every database groups by a column named in the select list.
+			return $"select sum(TotalSeconds), CommonId, {groupByColumn} from (select TotalSeconds, CommonId, {selectColumn ?? groupByColumn} " +
+				$"from {GroupTimesSql(reportIds, (byte)ReportGroupType.Tag, queryByTable, shiftDayStart)}{Filter(commonIds, hoursOfDay, daysOfWeek, shiftDayStart)}) q group by CommonId, {groupByColumn}";
 		}
 
 		public string GetTotalHoursSql(IEnumerable<int> reportIds, byte reportGroupType, Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> queryByTable, DayOfWeek[] daysOfWeek, int[] hoursOfDay, int shiftDayStart)
@@ -273,8 +274,8 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 		public string GetTotalSecondsByReportDaySql(IEnumerable<int> reportIds, int[] commonGroupIds, byte reportGroupType, Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> queryByTable,
 			GroupByTime dateType, DayOfWeek firstDayOfWeek, int[] hoursOfDay, int shiftDayStart)
 		{
-			return $"select CommonId, {GetDateSql("Hour", dateType, firstDayOfWeek, shiftDayStart)} Date, sum(TotalSeconds) from {GroupTimesSql(reportIds, reportGroupType, queryByTable, shiftDayStart)}" +
-				$"{Filter(commonGroupIds, hoursOfDay, null, shiftDayStart)} group by CommonId, Date";
+			return $"select CommonId, Date, sum(TotalSeconds) from (select CommonId, {GetDateSql("Hour", dateType, firstDayOfWeek, shiftDayStart)} Date, TotalSeconds " +
+				$"from {GroupTimesSql(reportIds, reportGroupType, queryByTable, shiftDayStart)}{Filter(commonGroupIds, hoursOfDay, null, shiftDayStart)}) q group by CommonId, Date";
 		}
 
 		/// <summary>
