@@ -58,15 +58,6 @@ namespace Shared.Storage.MsSql
 				new MsSqlActivityReportDbVersionUpdater_2_4_0_0());
 		}
 
-		/// <summary>
-		/// The connection string of the database from settings; the reports database defaults to
-		/// the core database.
-		/// </summary>
-		public static SqlConnectionInfo GetConnectionInfo(IGlobalAppSettingsSnapshot settings, string databaseName)
-		{
-			var connectionString = settings.GetConnectionString(databaseName, "MsSql") ?? settings.GetConnectionString("Core", "MsSql")
-				?? throw new InvalidOperationException("Setting databases.Core.MsSql.connectionString is required.");
-			return new SqlConnectionInfo(connectionString, null);
-		}
+		public static SqlConnectionInfo GetConnectionInfo(IGlobalAppSettingsSnapshot settings, string databaseName) => settings.GetServerConnectionInfo(databaseName, "MsSql");
 	}
 }

@@ -48,15 +48,6 @@ namespace Shared.Storage.PostgreSql
                 new PostgreSqlActivityReportDbVersionUpdater_2_4_0_0());
         }
 
-        /// <summary>
-        /// The connection string of the database from settings; the reports database defaults to
-        /// the core database.
-        /// </summary>
-        public static SqlConnectionInfo GetConnectionInfo(IGlobalAppSettingsSnapshot settings, string databaseName)
-        {
-            var connectionString = settings.GetConnectionString(databaseName, "PostgreSql") ?? settings.GetConnectionString("Core", "PostgreSql")
-                ?? throw new InvalidOperationException("Setting databases.Core.PostgreSql.connectionString is required.");
-            return new SqlConnectionInfo(connectionString, null);
-        }
+        public static SqlConnectionInfo GetConnectionInfo(IGlobalAppSettingsSnapshot settings, string databaseName) => settings.GetServerConnectionInfo(databaseName, "PostgreSql");
     }
 }
