@@ -40,19 +40,6 @@ namespace Shared.Storage.MsSql
 			return new MsSqlDatabaseTransaction(transaction);
 		}
 
-		private async Task<DbConnection> OpenAsync(CancellationToken cancellationToken)
-		{
-			var connection = new SqlConnection(_connectionString);
-			try
-			{
-				await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
-				return connection;
-			}
-			catch
-			{
-				connection.Dispose();
-				throw;
-			}
-		}
+		private Task<DbConnection> OpenAsync(CancellationToken cancellationToken) => DatabaseTransactionHelper.OpenConnectionAsync(new SqlConnection(_connectionString), cancellationToken);
 	}
 }

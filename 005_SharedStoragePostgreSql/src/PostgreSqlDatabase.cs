@@ -39,19 +39,6 @@ namespace Shared.Storage.PostgreSql
             return new PostgreSqlDatabaseTransaction(transaction);
         }
 
-        private async Task<DbConnection> OpenAsync(CancellationToken cancellationToken)
-        {
-            var connection = new NpgsqlConnection(_connectionString);
-            try
-            {
-                await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
-                return connection;
-            }
-            catch
-            {
-                connection.Dispose();
-                throw;
-            }
-        }
+        private Task<DbConnection> OpenAsync(CancellationToken cancellationToken) => DatabaseTransactionHelper.OpenConnectionAsync(new NpgsqlConnection(_connectionString), cancellationToken);
     }
 }
