@@ -1,7 +1,10 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
+using Oblatix.ManicTime.Shared.Database;
 using Shared.Storage.DatabaseBackup;
 using Shared.Storage.SQLite;
 using Shared.Storage.SQLite.DatabaseBackup;
@@ -45,7 +48,18 @@ namespace Shared.Storage.Sqlite.DatabaseBackup
                 // The destination gets its own password, so a backup can be encrypted differently
                 // from the source.
                 await destination.OpenAsync(password, false, cancellationToken: cancellationToken).ConfigureAwait(false);
-                source.BackupDatabase(destination);
+                // The backup API cannot encrypt a database that has no password: such a source is
+                // exported into the encrypted destination instead.
+                if (string.IsNullOrEmpty(_connectionInfoProvider.ConnectionInfo.Password) && !string.IsNullOrEmpty(password))
+                {
+                    destination.Close();
+                    await source.ExecuteNonQueryAsync("attach database @Path as backup key @Password",
+                        new[] { new KeyValuePair<string, object>("Path", tempPath), new KeyValuePair<string, object>("Password", password) }, cancellationToken).ConfigureAwait(false);
+                    await source.ExecuteNonQueryAsync("select sqlcipher_export('backup')", null, cancellationToken).ConfigureAwait(false);
+                    await source.ExecuteNonQueryAsync("detach database backup", null, cancellationToken).ConfigureAwait(false);
+                }
+                else
+                    source.BackupDatabase(destination);
             }
 
             File.Move(tempPath, backupPath);

@@ -6,6 +6,9 @@ using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using Shared.Storage.DatabaseBackup;
 using Shared.Storage.DatabaseEncryption;
+using Shared.Storage.Timelines;
+using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Shared.Storage.Users;
 using Xunit;
 
@@ -23,14 +26,19 @@ namespace ManicTimeServer.Tests.Databases
             using var server = new TestServer(s => s.Update("databases.Core.SQLite.password", password));
             Assert.True(server.Start());
             await server.Resolve<IUserDatabase>().SaveUserAsync(new ServerUser { Username = "ann" }, None);
+            await server.Resolve<ITimelineService>().AddChangesAsync(new Timeline { TimelineKey = "t-ann", PublishKey = "p", Name = "t", Schema = ChangeLogSchemas.Tag, OwnerId = 1 }, new Change[0], null, null, false, None);
             var backups = server.Resolve<IDatabaseBackupService>();
             string Backup(string name) => Path.Combine(server.DataDir, name);
 
             await backups.BackupAsync(Backup("same.db"), Backup("backup.tmp"), false, password, None);
             await backups.BackupAsync(Backup("plain.db"), Backup("backup.tmp"), false, null, None);
+            await backups.BackupAsync(Backup("other.db"), Backup("backup.tmp"), false, "other", None);
 
             Assert.Contains("ann", ReadDocuments(Backup("same.db"), password));
             Assert.Contains("ann", ReadDocuments(Backup("plain.db"), null));
+            var other = ReadDocuments(Backup("other.db"), "other");
+            Assert.Contains("\"ann\"", other);
+            Assert.Contains("\"t-ann\"", other);
             if (password != null)
                 Assert.Equal(26, Assert.Throws<SqliteException>(() => ReadDocuments(Backup("same.db"), "wrong")).SqliteErrorCode);
             await Assert.ThrowsAsync<IOException>(() => backups.BackupAsync(Backup("plain.db"), Backup("backup.tmp"), false, null, None));

@@ -8,6 +8,7 @@ using ManicTimeServer.Tests.Reports;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Tags;
+using Shared.Storage.Reporting;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Tagging;
 using Shared.Storage.Teams;
@@ -44,6 +45,23 @@ namespace ManicTimeServer.Tests.Editing
             await timeline.EditAsync((t, next, _) => activities.ReplaceActivitiesGroupListAsync(t, new[] { 11 }, 10, next, None));
 
             Assert.Equal(new[] { "20|12|09:00|10:00", "21|10|10:00|10:30", "24|10|11:00|12:00" }, timeline.Activities());
+        }
+
+        [Fact]
+        public async Task WaitingForAnEditsReportDoesNotHoldUpTheReportsSubscription()
+        {
+            await using var timeline = await EditedTimeline.StoreAsync("SQLite", ChangeLogSchemas.Tag, TagChanges());
+            var activities = timeline.Resolve<ActivityServiceChangeGenerator>();
+            var entities = timeline.Resolve<TimelineEntityService>();
+            var subscriptions = timeline.Resolve<ITimelineService>();
+
+            var (edited, _) = await entities.UpdateAsync(timeline.Timeline, (next, _, _) => activities.DeleteActivitiesAsync(timeline.Timeline, new[] { 22 }, next, None), None).ConfigureAwait(false);
+            await entities.WaitForActivityReportAsync(edited, TimeSpan.FromSeconds(30), None).ConfigureAwait(false);
+
+            // The test goes on where the wait ended and does not yield: a wait that ended inside the
+            // report generator would hold it up before it moves its subscription to the report.
+            Assert.True(SpinWait.SpinUntil(() => Equals(edited.GetLastChangeId(), subscriptions
+                .GetSubscriptionAsync(ReportNames.GetPublicName(ReportNames.Get<ActivityReportGenerator>()), edited.PublishKey, None).GetAwaiter().GetResult().Position), TimeSpan.FromSeconds(5)));
         }
 
         [Theory, MemberData(nameof(TestServer.DatabaseTypes), MemberType = typeof(TestServer))]

@@ -28,6 +28,7 @@ namespace ManicTimeServer.Tests.Web
             var page = await server.Client.GetStringAsync(link);
             Assert.Contains("username: 'ann',", page);
             Assert.Contains("var setPasswordType = 1;", page);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Post(server, link, "password", "")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await Post(server, link, "password", "new pw")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await server.GetAsync("/", "ann:new pw")).StatusCode);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading;
@@ -18,7 +19,9 @@ namespace Oblatix.ManicTime.Shared
             using (var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
                 // Subscribed before the current value is read, so an event in between is not missed.
-                var next = events.Select(select).Where(predicate).FirstAsync().ToTask(timeoutSource.Token);
+                // The task completes on the task pool, so the waiter goes on off the thread that
+                // raised the event and does not hold it up.
+                var next = events.Select(select).Where(predicate).FirstAsync().ToTask(timeoutSource.Token, TaskPoolScheduler.Default);
                 var current = await getCurrent().ConfigureAwait(false);
                 if (predicate(current))
                 {

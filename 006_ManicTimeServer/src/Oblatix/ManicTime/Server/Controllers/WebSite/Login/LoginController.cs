@@ -98,13 +98,18 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Login
         }
 
         /// <summary>
-        /// Stores the password's hash and uses up the token; 403 for a wrong or used token.
+        /// Stores the password's hash and uses up the token; 403 for a wrong or used token, 400 for
+        /// an empty password, which leaves the token as it is.
         /// </summary>
         [HttpPost("setPassword")]
         public async Task<IActionResult> SetPassword(string token, string password, CancellationToken cancellationToken)
         {
             var user = await GetTokenUserAsync(token, cancellationToken);
-            if (user == null || !await _tokens.DeleteAsync(token, cancellationToken))
+            if (user == null)
+                return new StatusCodeResult(403);
+            if (string.IsNullOrEmpty(password))
+                return BadRequest();
+            if (!await _tokens.DeleteAsync(token, cancellationToken))
                 return new StatusCodeResult(403);
 
             user.PasswordHash = _passwordHasher.HashPassword(user, password);
