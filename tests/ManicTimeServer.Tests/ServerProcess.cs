@@ -56,6 +56,9 @@ namespace ManicTimeServer.Tests
                     return true;
                 Thread.Sleep(100);
             }
+            // Once the process has exited, its last lines may still be on their way to the handlers.
+            if (_process.HasExited)
+                _process.WaitForExit();
             return Output.Contains(text);
         }
 
