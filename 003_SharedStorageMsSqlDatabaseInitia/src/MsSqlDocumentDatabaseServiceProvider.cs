@@ -9,6 +9,7 @@ using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.MsSql.DatabaseInitialization;
 using Shared.Storage.MsSql.DatabaseRegistry;
 using Shared.Storage.MsSql.Reporting;
+using Shared.Storage.MsSql.Reporting.ActivityReport;
 using Shared.Storage.Reporting.ActivityReport.Sql;
 using Shared.Storage.Reporting.Sql;
 using Shared.Storage.Sequences;

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using Oblatix.ManicTime.Shared;
 using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.Reporting.ActivityReport.Sql;
@@ -33,8 +32,6 @@ namespace Shared.Storage.MsSql.Reporting
 		protected override string LimitSql(int count) => $" offset 0 rows fetch next {count} rows only";
 
 		protected override string ChunkedDeleteSql(string table, string condition, int count) => $"delete top ({count}) from {table} where {condition}";
-
-		protected override string DateTimeLiteral(DateTime value) => $"'{value.ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture)}'";
 
 		protected override string HourOfDaySql(string hourColumn, int shiftDayStart) => $"((datepart(hour, {hourColumn}) + {24 - shiftDayStart % 24}) % 24)";
 

@@ -12,9 +12,9 @@ namespace Shared.Storage.PostgreSql.DatabaseRegistry
         public string TableExistsSql()
         {
             // The table name is compared in lower case because PostgreSQL folds unquoted
-            // identifiers, so the unquoted Registry is stored as registry; only a real table of the
-            // schema the queries use counts, not a view or a table of another schema.
-            return "select 1 from information_schema.tables where lower(table_name) = 'registry' and table_type = 'BASE TABLE' and table_schema = current_schema()";
+            // identifiers, so the unquoted Registry is stored as registry; views (table type VIEW,
+            // in capitals) are excluded so only a real table counts.
+            return "select 1 from information_schema.tables where lower(table_name) = 'registry' and table_type <> 'VIEW'";
         }
 
         public string CreateSql()

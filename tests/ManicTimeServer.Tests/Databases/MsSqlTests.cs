@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Autofac;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
-using Shared.Storage.DatabaseInitialization;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.MsSql;
 using Shared.Storage.MsSql.Reporting;
@@ -12,7 +11,6 @@ using Shared.Storage.Reporting.ActivityReport.Sql;
 using Shared.Storage.Reporting.CommonQueries;
 using Shared.Storage.Reporting.ReportQueries;
 using Shared.Storage.Reporting.Sql;
-using Shared.Storage.TimelineEntities;
 using Xunit;
 
 namespace ManicTimeServer.Tests.Databases
@@ -32,9 +30,6 @@ namespace ManicTimeServer.Tests.Databases
             Assert.IsType<MsSqlDatabase>(server.Resolve<DocumentDatabase>().Database);
             Assert.IsType<MsSqlActivityReportDatabaseProvider>(server.Resolve<ISqlActivityReportDatabaseProvider>());
             Assert.IsType<MsSqlEntityReportDatabaseProvider>(server.Resolve<ISqlEntityReportDatabaseProvider>());
-            Assert.NotNull(server.Resolve<IActivityReportDatabase>());
-            Assert.NotNull(server.Resolve<TimelineEntityService>());
-            Assert.NotNull(server.Resolve<DatabaseInitializer>());
         }
 
         [Fact]

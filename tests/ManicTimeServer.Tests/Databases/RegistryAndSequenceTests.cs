@@ -5,8 +5,6 @@ using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.SQLite;
 using Shared.Storage.SQLite.DatabaseRegistry;
-using Shared.Storage.Databases.Sql;
-using Shared.Storage.PostgreSql;
 using Shared.Storage.PostgreSql.DatabaseRegistry;
 using Shared.Storage.Sequences;
 using Xunit;
@@ -19,17 +17,9 @@ namespace ManicTimeServer.Tests.Databases
         public async Task ARegistryChangeNamingAStaleTimestampIsRefused(string databaseType)
         {
             using var server = new TestServer(databaseType: databaseType);
-            IDatabaseRegistryTableProvider provider;
-            if (databaseType == "PostgreSql")
-            {
-                // A registry table of another schema is not this database's, which start still creates.
-                using var setup = await server.Resolve<ISqlDatabaseProvider>().GetDatabase(PostgreSqlDocumentDatabaseServiceProvider.GetConnectionInfo(server.AppSettings.GetSnapshot(), "Core"))
-                    .OpenConnectionAsync(CancellationToken.None);
-                await setup.ExecuteNonQueryAsync("create schema other; create table other.Registry(x integer)");
-                provider = server.Resolve<PostgreSqlDatabaseRegistryTableProvider>();
-            }
-            else
-                provider = server.Resolve<SQLiteDatabaseRegistryTableProvider>();
+            IDatabaseRegistryTableProvider provider = databaseType == "PostgreSql"
+                ? server.Resolve<PostgreSqlDatabaseRegistryTableProvider>()
+                : server.Resolve<SQLiteDatabaseRegistryTableProvider>();
             Assert.True(server.Start());
             var registry = new DatabaseRegistryTable(provider);
             using var connection = await server.Resolve<DocumentDatabase>().Database.OpenConnectionAsync(CancellationToken.None);

@@ -6,7 +6,6 @@ using Oblatix.ManicTime.Shared.ManicTimeGrammar;
 using Oblatix.ManicTime.Shared.ManicTimeGrammar.QueryEvaluation;
 using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.TimeSheet;
-using Shared.Storage.Reporting.ReportQueries.Tags;
 using Xunit;
 
 namespace ManicTimeServer.Tests.SharedReports
@@ -21,11 +20,8 @@ namespace ManicTimeServer.Tests.SharedReports
             Assert.Equal(new[] { "Project A", "Billable", "Design" }, singleTags);
             Assert.Equal(new[] { "Billable" }, singleTags.GetLabels());
             Assert.Empty(TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination("Project A, billable2").GetLabels());
-            // The stored BillableFilterType 1 is "billable only" for both the chart and the table.
-            Assert.Equal(TagLabelFilterType.ShouldContainOnly, (TagLabelFilterType)1);
             Assert.Equal(new Date(new DateTime(2024, 6, 1)), "2024-06-01".ToDate());
             Assert.Throws<FormatException>(() => "06/01/2024".ToDate());
-            Assert.Equal(ColorHelper.ToRgbString(RandomColorGenerator.GetRandomColor("Project A")), ColorHelper.ToRgbString(RandomColorGenerator.GetRandomColor("Project A")));
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using Oblatix.ManicTime.Shared;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
@@ -30,11 +29,6 @@ namespace Shared.Storage.SQLite.Reporting.ActivityReport
 		{
 			return $"delete from {table} where rowid in (select rowid from {table} where {condition}{LimitSql(count)})";
 		}
-
-		/// <summary>
-		/// The text Microsoft.Data.Sqlite stores for a DateTime parameter.
-		/// </summary>
-		protected override string DateTimeLiteral(DateTime value) => $"'{value.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture)}'";
 
 		protected override string HourOfDaySql(string hourColumn, int shiftDayStart) => $"((cast(strftime('%H', {hourColumn}) as integer) + {24 - shiftDayStart % 24}) % 24)";
 

@@ -104,14 +104,6 @@ namespace Shared.Storage.Timelines.ChangeLogs
             return new EntityValues(result);
         }
 
-        /// <summary>
-        /// True when both hold the same fields with equal values.
-        /// </summary>
-        public bool IsSameAs(EntityValues other)
-        {
-            return _values.Count == other._values.Count && _values.All(kv => other._values.TryGetValue(kv.Key, out var value) && JToken.DeepEquals(kv.Value, value));
-        }
-
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator()
         {
             return _values.Select(kv => new KeyValuePair<string, object>(kv.Key, kv.Value)).GetEnumerator();

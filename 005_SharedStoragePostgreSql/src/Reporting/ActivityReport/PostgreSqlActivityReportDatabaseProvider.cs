@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using Oblatix.ManicTime.Shared;
 using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.Reporting.ActivityReport.Sql;
@@ -28,8 +27,6 @@ namespace Shared.Storage.PostgreSql.Reporting.ActivityReport
 		{
 			return $"delete from {table} where ctid in (select ctid from {table} where {condition}{LimitSql(count)})";
 		}
-
-		protected override string DateTimeLiteral(DateTime value) => $"timestamp '{value.ToString("yyyy-MM-dd HH:mm:ss.FFFFFF", CultureInfo.InvariantCulture)}'";
 
 		protected override string HourOfDaySql(string hourColumn, int shiftDayStart) => $"((cast(extract(hour from {hourColumn}) as integer) + {24 - shiftDayStart % 24}) % 24)";
 

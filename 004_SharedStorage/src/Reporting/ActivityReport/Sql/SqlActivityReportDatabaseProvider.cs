@@ -361,13 +361,12 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 				$"{DayOfWeekCondition(timeTableRule, index.ToString(CultureInfo.InvariantCulture))} and CommonId = @CommonId{index}";
 		}
 
-		/// <summary>
-		/// The values are written into the SQL, so that several of these can run in one call.
-		/// </summary>
 		public DbQuery UpdateGroupTimeQuery(ActivityReportTimeTableRule timeTableRule, byte reportGroupType, int totalSeconds, int reportId, DateTime hour, int? dayOfWeek, int commonId)
 		{
-			return DbQuery.Create($"update {GroupTimeTable(timeTableRule, reportGroupType).Name} set TotalSeconds = {totalSeconds} where ReportId = {reportId} and Hour = {DateTimeLiteral(hour)}" +
-				$"{(dayOfWeek == null ? "" : $" and DayOfWeek = {dayOfWeek}")} and CommonId = {commonId}");
+			var parameters = new[] { DbQueryParameter.Create("TotalSeconds", totalSeconds), DbQueryParameter.Create("ReportId", reportId), DbQueryParameter.Create("Hour", hour), DbQueryParameter.Create("CommonId", commonId) };
+			return DbQuery.Create($"update {GroupTimeTable(timeTableRule, reportGroupType).Name} set TotalSeconds = @TotalSeconds where ReportId = @ReportId and Hour = @Hour" +
+				$"{(dayOfWeek == null ? "" : " and DayOfWeek = @DayOfWeek")} and CommonId = @CommonId",
+				dayOfWeek == null ? parameters : parameters.Append(DbQueryParameter.Create("DayOfWeek", dayOfWeek.Value)).ToArray());
 		}
 
 		private static string DayOfWeekCondition(ActivityReportTimeTableRule timeTableRule, string suffix) => timeTableRule.ContainsDayOfWeekColumn ? $" and DayOfWeek = @DayOfWeek{suffix}" : "";
@@ -396,11 +395,6 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 		protected virtual string LimitSql(int count) => $" limit {count}";
 
 		protected abstract string ChunkedDeleteSql(string table, string condition, int count);
-
-		/// <summary>
-		/// A DateTime written into the SQL as the database compares it with a stored one.
-		/// </summary>
-		protected abstract string DateTimeLiteral(DateTime value);
 
 		/// <summary>
 		/// The hour's index in a day that starts shiftDayStart hours after midnight.
