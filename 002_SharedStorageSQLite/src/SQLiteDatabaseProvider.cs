@@ -43,10 +43,18 @@ namespace Shared.Storage.SQLite
 				ct => Task.Run(() =>
 				{
 					var dbConnection = _databaseProvider.CreateConnection(connectionInfo.ConnectionString);
-					// Blocks on the async open inside Task.Run and ignores the cancellation token
-					// once the open has started.
-					_databaseProvider.OpenAsync(dbConnection, connectionInfo.Password, CancellationToken.None).Wait();
-					return dbConnection;
+					try
+					{
+						// Blocks on the async open inside Task.Run and ignores the cancellation token
+						// once the open has started.
+						_databaseProvider.OpenAsync(dbConnection, connectionInfo.Password, CancellationToken.None).Wait();
+						return dbConnection;
+					}
+					catch
+					{
+						dbConnection.Dispose();
+						throw;
+					}
 				}, ct), c => c.Dispose());
 		}
 

@@ -27,19 +27,13 @@ namespace Shared.Storage.Sqlite.DatabaseBackup
 
         /// <summary>
         /// Writes to tempPath first and moves it to backupPath only after the backup completes, so
-        /// a failed run never leaves a partial file at the backup path.
+        /// a failed run never leaves a partial file at the backup path. With overwriteOld set, the
+        /// move replaces the old backup, which a failed run leaves as it was.
         /// </summary>
         public async Task BackupAsync(string backupPath, string tempPath, bool overwriteOld, string password, CancellationToken cancellationToken)
         {
-            if (File.Exists(backupPath))
-            {
-                if (!overwriteOld)
-                    throw new IOException($"The file '{backupPath}' already exists.");
-
-                // With overwriteOld set, the old backup is deleted before the new one exists, so a
-                // failed run leaves no backup at all.
-                File.Delete(backupPath);
-            }
+            if (File.Exists(backupPath) && !overwriteOld)
+                throw new IOException($"The file '{backupPath}' already exists.");
 
             using (var source = new SqliteConnection(_connectionInfoProvider.ConnectionInfo.ConnectionString))
             using(var destination = new SqliteConnection(_sqliteConnectionStringFactory.CreateConnectionString(tempPath,password, createIfNotExists: true)))
@@ -62,7 +56,7 @@ namespace Shared.Storage.Sqlite.DatabaseBackup
                     source.BackupDatabase(destination);
             }
 
-            File.Move(tempPath, backupPath);
+            File.Move(tempPath, backupPath, overwriteOld);
         }
     }
 }

@@ -45,6 +45,9 @@ namespace ManicTimeServer.Tests.Databases
             await server.Resolve<IUserDatabase>().SaveUserAsync(new ServerUser { Username = "bob" }, None);
             await backups.BackupAsync(Backup("plain.db"), Backup("backup.tmp"), true, null, None);
             Assert.Contains("bob", ReadDocuments(Backup("plain.db"), null));
+            // A backup that does not complete leaves the old one in place.
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => backups.BackupAsync(Backup("plain.db"), Backup("backup.tmp"), true, null, new CancellationToken(true)));
+            Assert.Contains("bob", ReadDocuments(Backup("plain.db"), null));
         }
 
         [Fact]
