@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
+using Microsoft.Data.Sqlite;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.DocumentDb.Sql;
@@ -61,6 +64,34 @@ namespace ManicTimeServer.Tests.Databases
             Assert.True(other.WaitForOutput("Databases could not be initialized.", TimeSpan.FromSeconds(60)), other.Output);
             Assert.Contains("Cannot acquire lock for database 'Document'", other.Output);
             Assert.DoesNotContain("Listening on", other.Output);
+        }
+
+        [Fact]
+        public async Task ALockHeldUnderTheProgramsLockNameByAnotherRunningProcessIsRefused()
+        {
+            using var server = new TestServer(register: b => b.RegisterInstance<IDatabaseLockCurrentProcessNameProvider>(new LockName()));
+            Assert.True(server.Start());
+            var document = server.Resolve<IEnumerable<IDatabaseUpdater>>().Single(u => u.DatabaseName == "Document");
+
+            using var holder = Process.Start("sleep", "60");
+            using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(server.DataDir, "ManicTimeCore.db"), Pooling = false }.ConnectionString))
+            {
+                connection.Open();
+                using var command = connection.CreateCommand();
+                command.CommandText = "update Registry set Value = @Value where RegistryKey = 'Database/Document/Lock'";
+                command.Parameters.AddWithValue("@Value", $"{{\"ProcessId\":{holder.Id},\"ProcessName\":\"Server\"}}");
+                Assert.Equal(1, command.ExecuteNonQuery());
+            }
+            Assert.False(await document.LockDatabaseAsync(CancellationToken.None));
+
+            holder.Kill();
+            holder.WaitForExit();
+            Assert.True(await document.LockDatabaseAsync(CancellationToken.None));
+        }
+
+        private class LockName : IDatabaseLockCurrentProcessNameProvider
+        {
+            public string GetCurrentProcessName() => "Server";
         }
 
         private const string CoreConnectionString = "databases.Core.PostgreSql.connectionString";

@@ -174,13 +174,20 @@ namespace Shared.Storage.DatabaseInitialization.Sql
             using (var connection = Provider.OpenConnection())
             {
                 GetLock(connection, out var registryEntry, out var existingLock);
-                var currentProcess = Process.GetCurrentProcess();
+                using var currentProcess = Process.GetCurrentProcess();
 
                 // A lock already held by this process is accepted as-is. Another holder's lock is
-                // taken over only if no running process matches both its id and its name.
+                // taken over only if no running process matches its id and its name, either the
+                // process's own name or the name this program holds its locks under. Every process
+                // is checked and disposed.
                 if (existingLock == null || !LockBelongsToProcess(existingLock, currentProcess, () => _lockCurrentProcessNameProvider?.GetCurrentProcessName()))
                 {
-                    if (existingLock == null || Process.GetProcesses().All(p => !LockBelongsToProcess(existingLock, p)))
+                    if (existingLock == null || Process.GetProcesses().Count(p =>
+                        {
+                            using (p)
+                                return LockBelongsToProcess(existingLock, p) ||
+                                       LockBelongsToProcess(existingLock, p, () => _lockCurrentProcessNameProvider?.GetCurrentProcessName());
+                        }) == 0)
                     {
                         if (existingLock != null)
                         {
@@ -192,8 +199,8 @@ namespace Shared.Storage.DatabaseInitialization.Sql
 
                         var databaseLockDto = new DatabaseLockDto
                         {
-                            ProcessId = Process.GetCurrentProcess().Id,
-                            ProcessName = _lockCurrentProcessNameProvider?.GetCurrentProcessName() ?? Process.GetCurrentProcess().ProcessName,
+                            ProcessId = currentProcess.Id,
+                            ProcessName = _lockCurrentProcessNameProvider?.GetCurrentProcessName() ?? currentProcess.ProcessName,
                         };
                         // The existing row's timestamp is passed along, presumably so a concurrent
                         // change is noticed.
@@ -231,7 +238,8 @@ namespace Shared.Storage.DatabaseInitialization.Sql
                 else
                 {
                     // Refuses to delete a lock owned by another process, and throws instead.
-                    if (!LockBelongsToProcess(databaseLock, Process.GetCurrentProcess(), () => _lockCurrentProcessNameProvider?.GetCurrentProcessName()))
+                    using var currentProcess = Process.GetCurrentProcess();
+                    if (!LockBelongsToProcess(databaseLock, currentProcess, () => _lockCurrentProcessNameProvider?.GetCurrentProcessName()))
                     {
                         throw new InvalidOperationException(
                             $"Lock found for database '{DatabaseName}' but belongs to another process: " +

@@ -77,10 +77,10 @@ namespace Shared.Storage.Reporting.CategoryReporting
                     .Select(x => CreateReportCategory(x.Category))
                     .ToArray();
 
-                // This reads _categoryCache.Categories again rather than the captured snapshot, so
-                // it can see a newer list than the creates and updates do.
+                // Deletes are taken from the same snapshot as the creates and updates, which the
+                // mirror is rebuilt from.
                 var deleteCategories = _reportCategoryCache.Values
-                    .Where(c1 => _categoryCache.Categories.All(c2 => c2.CategoryId != c1.CategoryId))
+                    .Where(c1 => categories.All(c2 => c2.CategoryId != c1.CategoryId))
                     .Select(u => u.CategoryId)
                     .ToArray();
 
@@ -98,7 +98,7 @@ namespace Shared.Storage.Reporting.CategoryReporting
                     .ToArray();
 
                 var deleteCategoryGroups = _reportCategoryGroupCache.Values
-                    .Where(rcg => _categoryGroupCache.CategoryGroups
+                    .Where(rcg => categoryGroups
                         .All(cg => cg.CategoryGroupKey.Format() != rcg.CategoryGroupId))
                     .Select(rcg => rcg.CategoryGroupId)
                     .ToArray();

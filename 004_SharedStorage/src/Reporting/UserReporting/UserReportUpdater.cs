@@ -57,11 +57,11 @@ public class UserReportUpdater {
                         select CreateReportUser(u)
                       ).ToArray();
 
-    // Reads _userCache.Users again rather than the local snapshot, so a list swapped in meanwhile
-    // decides which ids are deleted.
+    // Deletes are taken from the same snapshot as the creates and updates, which the local copy
+    // is rebuilt from.
     var deleteUsers = (
                         from u1 in _reportUserCache.Values
-                        where _userCache.Users.All(u2 => u2.UserId != u1.UserId)
+                        where users.All(u2 => u2.UserId != u1.UserId)
                         select u1.UserId
                       ).ToArray();
 
