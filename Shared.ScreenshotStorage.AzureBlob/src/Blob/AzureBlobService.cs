@@ -59,10 +59,9 @@ namespace Shared.ScreenshotStorage.AzureBlob.Blob
 				return null;
 			}
 
-			CloudBlockBlob blob;
 			try
 			{
-				blob = (CloudBlockBlob) await _screenshotCloudBlobContainer.BlobContainer.GetBlobReferenceFromServerAsync(virtualPath, null, null, null, cancellationToken).ConfigureAwait(false);
+				var blob = (CloudBlockBlob) await _screenshotCloudBlobContainer.BlobContainer.GetBlobReferenceFromServerAsync(virtualPath, null, null, null, cancellationToken).ConfigureAwait(false);
 
 				return new ScreenshotPathWithSize(blob.GetLocalPath(), blob.Properties.Length);
 			}
