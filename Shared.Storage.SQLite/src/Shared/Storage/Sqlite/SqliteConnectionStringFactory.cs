@@ -9,7 +9,7 @@ namespace Shared.Storage.Sqlite
             // When createIfNotExists is false, Mode=ReadWrite makes opening a missing file fail
             // instead of creating it. The password parameter is not used here. Pooling is off: a
             // pooled handle would stay on a file that a backup, upgrade or password change moves.
-            return $@"Data Source={Path.GetFullPath(databasePath)}{string.Format("{0}", createIfNotExists ? "" : ";Mode=ReadWrite")};Pooling=False";
+            return $@"Data Source={Path.GetFullPath(databasePath)}{(createIfNotExists ? "" : ";Mode=ReadWrite")};Pooling=False";
         }
     }
 }
