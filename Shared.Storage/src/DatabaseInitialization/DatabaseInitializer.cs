@@ -114,10 +114,8 @@ namespace Shared.Storage.DatabaseInitialization
                     // copy and read last use from it.
                     IDatabaseUpdaterProvider backup = null;
 
-                    foreach (var submoduleUpdater in providerUpdaters.Value)
+                    foreach (var updater in providerUpdaters.Value)
                     {
-                        var updater = submoduleUpdater;
-
                         if (HasErrors(updater))
                         {
                             return false;
@@ -175,10 +173,8 @@ namespace Shared.Storage.DatabaseInitialization
                     ConsoleWriter.Info(" created.");
                     updaterProvidersWithNewlyCreatedDatabases.Add(providerUpdaters.Key);
 
-                    foreach (var submoduleUpdater in providerUpdaters.Value)
+                    foreach (var updater in providerUpdaters.Value)
                     {
-                        var updater = submoduleUpdater;
-
                         if (!await LockDatabaseAsync(updater, cancellationToken).ConfigureAwait(false))
                         {
                             return false;

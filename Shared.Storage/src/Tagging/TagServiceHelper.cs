@@ -36,7 +36,7 @@ namespace Shared.Storage.Tagging
                     activitiesToSave.Where(a => !a.ActivityId.HasValue).ToArray();
 
             // In Overwrite mode, kept entries lose whatever time the new entries cover.
-            var tagActivitiesToUpdateAndKeep2 =
+            var trimmedActivitiesToUpdateAndKeep =
                 newActivityTagMode == TagMode.Overwrite ?
                     tagActivitiesToUpdateAndKeep.SubtractIntervals(
                             tagActivitiesToSave.Select(a => Interval.Create(a.TimeInterval.StartLocal, a.TimeInterval.EndLocal)).JoinIntervals().ToArray(),
@@ -48,7 +48,7 @@ namespace Shared.Storage.Tagging
             // Entries with the same tags, notes and offset are joined into contiguous spans, and
             // their ids are dropped. For example, 9:00–10:00 and 10:00–11:00 with equal tags
             // become 9:00–11:00.
-            var g1 = tagActivitiesToUpdateAndKeep2.Concat(tagActivitiesToSave)
+            var mergedActivitiesByKey = trimmedActivitiesToUpdateAndKeep.Concat(tagActivitiesToSave)
                     .GroupBy(a => new TagActivityToSaveKey(a.TagCombination, a.Notes, a.TimeInterval.Offset))
                     .ToDictionary(g => g.Key, g =>
                         g.Select(i => Interval.Create(i.TimeInterval.StartLocal, i.TimeInterval.EndLocal))
@@ -59,21 +59,21 @@ namespace Shared.Storage.Tagging
 
             // These keep the intervals from before the Overwrite trimming. An existing activity
             // that new input covered completely can still be matched and reused by id.
-            var g2 = tagActivitiesToUpdateAndKeep.GroupBy(a => new TagActivityToSaveKey(a.TagCombination, a.Notes, a.TimeInterval.Offset))
+            var keptActivitiesByKey = tagActivitiesToUpdateAndKeep.GroupBy(a => new TagActivityToSaveKey(a.TagCombination, a.Notes, a.TimeInterval.Offset))
                 .ToDictionary(g => g.Key, g => g.OrderBy(a => a.TimeInterval.Start).ToArray());
 
             var updatedTagActivities = new Dictionary<int, TagActivityToSave>();
             var newTagActivities = new List<TagActivityToSave>();
 
-            // Each merged interval in e1 is matched against the existing activities in e2 that
-            // overlap it, so one existing activity can be reused to carry the merged interval and
-            // keep its id.
-            foreach (var k in g2.Keys.Union(g1.Keys))
+            // Each merged interval in mergedActivities is matched against the existing activities
+            // in keptActivities that overlap it, so one existing activity can be reused to carry
+            // the merged interval and keep its id.
+            foreach (var key in keptActivitiesByKey.Keys.Union(mergedActivitiesByKey.Keys))
             {
-                var e1 = g1.GetValueOrDefault(k) ?? new TagActivityToSave[0];
-                var e2 = g2.GetValueOrDefault(k) ?? new TagActivityToSave[0];
+                var mergedActivities = mergedActivitiesByKey.GetValueOrDefault(key) ?? new TagActivityToSave[0];
+                var keptActivities = keptActivitiesByKey.GetValueOrDefault(key) ?? new TagActivityToSave[0];
 
-                foreach (var overlap in e1.GetOverlaps(e2, a => a.TimeInterval.Start, a => a.TimeInterval.End, a => a.TimeInterval.Start, a => a.TimeInterval.End, null))
+                foreach (var overlap in mergedActivities.GetOverlaps(keptActivities, a => a.TimeInterval.Start, a => a.TimeInterval.End, a => a.TimeInterval.Start, a => a.TimeInterval.End, null))
                 {
                     // An existing activity is reused at most once. Once it has taken one merged
                     // interval, any later overlap must reuse another activity or become a new one.
@@ -155,11 +155,11 @@ namespace Shared.Storage.Tagging
 				{
 				    var activityChange = activity.ActivityId == null ? null : activityChangesPerId.GetValueOrDefault(activity.ActivityId.Value);
 
-				    var group = groupListByKey.GetValueOrDefault(activity.TagCombination);
+				    var groupList = groupListByKey.GetValueOrDefault(activity.TagCombination);
 				    // When no group list exists for this tag combination, groups for unknown
 				    // single tags are created first, then the list. Both dictionaries are mutated,
 				    // so later activities with the same combination reuse them.
-				    if (group == null)
+				    if (groupList == null)
 				    {
 				        var singleTags = TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(activity.TagCombination);
 
@@ -170,35 +170,35 @@ namespace Shared.Storage.Tagging
                             // lower-cased tag.
                             var groupColor = tagColor?.Color ?? ColorHelper.ToRgbString(RandomColorGenerator.GetRandomColor(singleTag.ToLowerInvariant()));
 
-                            var existingGroupChange = Change.CreateNew(getLastChangeId().Next(), EntityTypes.Group, getLastEntityIdIfNewlyCreated() + 1, 
+                            var newGroupChange = Change.CreateNew(getLastChangeId().Next(), EntityTypes.Group, getLastEntityIdIfNewlyCreated() + 1, 
                                 EntityValues.CreateNonNullValues(
                                     new KeyValuePair<string, object>("name", singleTag), 
                                     new KeyValuePair<string, object>("key", singleTag), 
                                     new KeyValuePair<string, object>("color", groupColor), 
                                     new KeyValuePair<string, object>("skipColor", tagColor != null && tagColor.SkipColor == true ? true : (bool?)null)));
 
-				            changes.Add(existingGroupChange);
+				            changes.Add(newGroupChange);
 
-				            groupByKey.Add(singleTag, ReportGeneratorHelper.CreateReportGroup(existingGroupChange.EntityId, existingGroupChange.ChangeId, ReportGroupType.Tag, existingGroupChange.NewValues));
+				            groupByKey.Add(singleTag, ReportGeneratorHelper.CreateReportGroup(newGroupChange.EntityId, newGroupChange.ChangeId, ReportGroupType.Tag, newGroupChange.NewValues));
 				        }
 
 				        // The indexer relies on every single tag having been added to groupByKey
 				        // above.
 				        var groups = singleTags.Select(k => groupByKey[k]).ToArray();
 
-				        var existingGroupListChange = Change.CreateNew(getLastChangeId().Next(), EntityTypes.GroupList, getLastEntityIdIfNewlyCreated() + 1, 
+				        var newGroupListChange = Change.CreateNew(getLastChangeId().Next(), EntityTypes.GroupList, getLastEntityIdIfNewlyCreated() + 1, 
                             EntityValues.CreateNonNullValues(new KeyValuePair<string, object>("groupIds", groups.Select(g => g.GroupId).ToArray()), new KeyValuePair<string, object>("color", colorByGroupListKey.GetValueOrDefault(activity.TagCombination))));
 
-				        changes.Add(existingGroupListChange);
+				        changes.Add(newGroupListChange);
 
-				        group = ReportGeneratorHelper.CreateReportGroupList(existingGroupListChange.EntityId, existingGroupListChange.ChangeId, ReportGroupType.Tag, existingGroupListChange.NewValues, id => groups.First(g => g.GroupId == id));
-				        groupListByKey.Add(activity.TagCombination, group);
+				        groupList = ReportGeneratorHelper.CreateReportGroupList(newGroupListChange.EntityId, newGroupListChange.ChangeId, ReportGroupType.Tag, newGroupListChange.NewValues, id => groups.First(g => g.GroupId == id));
+				        groupListByKey.Add(activity.TagCombination, groupList);
 				    }
 
 					var activityValues = EntityValues.CreateNonNullValues(
-						new KeyValuePair<string, object>("groupListId", group.GroupListId),
+						new KeyValuePair<string, object>("groupListId", groupList.GroupListId),
 						activity.TimeInterval.CreateFieldValue(),
-                        new KeyValuePair<string, object>("notes", string.IsNullOrEmpty(activity.Notes) ? (string)null : activity.Notes),
+                        new KeyValuePair<string, object>("notes", string.IsNullOrEmpty(activity.Notes) ? null : activity.Notes),
 						new KeyValuePair<string, object>("isActive", true));
 
 					var change = activityChange == null ? Change.CreateNew(getLastChangeId().Next(), EntityTypes.Activity, getLastEntityIdIfNewlyCreated() + 1, activityValues) : activityChange.CreateUpdate(getLastChangeId().Next(), activityValues);

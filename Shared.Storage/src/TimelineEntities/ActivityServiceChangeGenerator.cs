@@ -140,7 +140,7 @@ namespace Shared.Storage.TimelineEntities
 
          // Undo change ids continue sequentially from the timeline's current last change id.
          var changeId = changes.Timeline.GetLastChangeId();
-         var originalValues = new Dictionary<int, int>();
+         var oldToNewEntityIds = new Dictionary<int, int>();
 
          var undoChanges = new List<Change>();
          var entityId = changes.Timeline.EntityId;
@@ -149,7 +149,7 @@ namespace Shared.Storage.TimelineEntities
          // on.
          foreach (var change in changes.Changes.Reverse())
          {
-            var newValues = change.NewValues.UpdateEntityIds(timeline.Schema.EntityTypes[change.EntityType], originalValues);
+            var newValues = change.NewValues.UpdateEntityIds(timeline.Schema.EntityTypes[change.EntityType], oldToNewEntityIds);
             Change undoChange;
             if (change.ChangeType == ChangeType.Delete)
             {
@@ -159,15 +159,15 @@ namespace Shared.Storage.TimelineEntities
                // Records the old-to-new id mapping so that UpdateEntityIds can rewrite references
                // to the deleted entity in changes undone later. Add throws if the same entity id
                // was deleted twice in the range.
-               originalValues.Add(change.EntityId, entityId);
+               oldToNewEntityIds.Add(change.EntityId, entityId);
             }
             else
             {
-               var oldValues = change.OldValues.UpdateEntityIds(timeline.Schema.EntityTypes[change.EntityType], originalValues);
+               var oldValues = change.OldValues.UpdateEntityIds(timeline.Schema.EntityTypes[change.EntityType], oldToNewEntityIds);
                // The change is rebuilt with the remapped old values, and on the new id of an entity
                // recreated above, so that CreateUndo restores values that point at the recreated
                // ids and reaches the entity as it now exists.
-               var priorChange = new Change(change.ChangeId, change.ChangeType, change.EntityType, originalValues.TryGetValue(change.EntityId, out var recreatedId) ? recreatedId : change.EntityId, oldValues, newValues, false, change.CreatedUtcTime);
+               var priorChange = new Change(change.ChangeId, change.ChangeType, change.EntityType, oldToNewEntityIds.TryGetValue(change.EntityId, out var recreatedId) ? recreatedId : change.EntityId, oldValues, newValues, false, change.CreatedUtcTime);
                undoChange = priorChange.CreateUndo(changeId = changeId.Next());
             }
             undoChanges.Add(undoChange);

@@ -235,10 +235,10 @@ namespace Shared.Storage.TimelineEntities
             if (!groupListsWithUpdatedGroupIds.Any())
                 return new Change[0];
 
-            var updatedGroupIdsListByGroupId = groupListsWithUpdatedGroupIds.ToDictionary(t => t.Item1.GroupListId, 
+            var groupListToUpdateByGroupListId = groupListsWithUpdatedGroupIds.ToDictionary(t => t.Item1.GroupListId, 
                 t => Tuple.Create(t.Item1, t.Item2));
 
-            var allPotentiallyAffectedGroupIds = updatedGroupIdsListByGroupId
+            var allPotentiallyAffectedGroupIds = groupListToUpdateByGroupListId
                 .SelectMany(kv => kv.Value.Item2).Distinct().ToArray();
 
             // Candidate duplicates are any group lists sharing at least one resulting group id;
@@ -247,14 +247,14 @@ namespace Shared.Storage.TimelineEntities
             // [1,2] and [2,1] count as different lists.
             var duplicateGroupGroups = (await _activityReportDatabase.EntityReportDatabase.GetGroupListsContainingGroupIdsAsync(timeline.PublishKey, 
                            allPotentiallyAffectedGroupIds, cancellationToken).ConfigureAwait(false))
-                .Where(gl => !updatedGroupIdsListByGroupId.ContainsKey(gl.GroupListId))
+                .Where(gl => !groupListToUpdateByGroupListId.ContainsKey(gl.GroupListId))
                 .ToArray()
                 .Select(gl => new
                 {
                     gl.GroupListId,
                     gl.GroupIds,
                     gl.CurrentChangeId
-                }).Concat(updatedGroupIdsListByGroupId.Values.Select(t => new
+                }).Concat(groupListToUpdateByGroupListId.Values.Select(t => new
                 {
                     t.Item1.GroupListId,
                     GroupIds = t.Item2,
