@@ -59,9 +59,9 @@ namespace Shared.Storage.Reporting
 							// An update to an item created earlier in this batch is folded into
 							// the create, keeping the create's type but taking this change's id
 							// and new values, so the item is created once in its final state.
-							var createOrUpdateByEntityId = createByEntityTypeAndId.GetValueOrDefault(change.EntityType)?.GetValueOrDefault(change.EntityId);
+							var create = createByEntityTypeAndId.GetValueOrDefault(change.EntityType)?.GetValueOrDefault(change.EntityId);
 
-							if(createOrUpdateByEntityId != null)
+							if(create != null)
 							{
 								// The indexer assignment relies on the lookup above having found
 								// both levels of the dictionary.
@@ -109,15 +109,15 @@ namespace Shared.Storage.Reporting
 									change.EntityType,
 									_ => new Dictionary<int, ReportChange>());
 
-								var updateByEntityId = updateByEntityTypeAndId.GetValueOrDefault(change.EntityType)?.GetValueOrDefault(change.EntityId);
+								var update = updateByEntityTypeAndId.GetValueOrDefault(change.EntityType)?.GetValueOrDefault(change.EntityId);
 
-								if(updateByEntityId != null)
+								if(update != null)
 								{
 									updateByEntityTypeAndId[change.EntityType].Remove(change.EntityId);
 									// A delete after an update in the same batch replaces the
 									// update; ApplyOldState keeps the state from before the merged
 									// update with this delete's id.
-									deletesByEntityId.Add(change.EntityId, updateByEntityId.ApplyOldState(change.ChangeId));
+									deletesByEntityId.Add(change.EntityId, update.ApplyOldState(change.ChangeId));
 								}
 								else
 								{
@@ -306,9 +306,7 @@ namespace Shared.Storage.Reporting
 							id => groupCacheBeforeUpdate.GetValueOrDefault(id) ?? groupCache[id]))
 						.Each(gl => groupListCacheBeforeUpdate.Add(gl.GroupListId, gl));
 
-					// Holds group list ids although named as folder ids; the lookup below is of
-					// group lists.
-					var unknownFolderIds = getChanges(EntityTypes.Activity, false)
+					var unknownGroupListIds = getChanges(EntityTypes.Activity, false)
 						.SelectMany(a => new[]
 						{
 							a.OldState.GetValueOrDefault<int?>("groupListId"),
@@ -320,10 +318,10 @@ namespace Shared.Storage.Reporting
 						.Distinct()
 						.ToArray();
 
-					if(unknownFolderIds.Any())
+					if(unknownGroupListIds.Any())
 					{
-						var unknownGroupLists = await entityReportDatabase.GetGroupListsAsync(timeline.PublishKey, unknownFolderIds, cancellationToken).ConfigureAwait(false);
-						var missingGroupLists = unknownFolderIds.Except(unknownGroupLists.Select(gl => gl.GroupListId)).ToArray();
+						var unknownGroupLists = await entityReportDatabase.GetGroupListsAsync(timeline.PublishKey, unknownGroupListIds, cancellationToken).ConfigureAwait(false);
+						var missingGroupLists = unknownGroupListIds.Except(unknownGroupLists.Select(gl => gl.GroupListId)).ToArray();
 
 						if(missingGroupLists.Any())
 						{

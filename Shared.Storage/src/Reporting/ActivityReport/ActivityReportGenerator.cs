@@ -142,13 +142,13 @@ namespace Shared.Storage.Reporting.ActivityReport
                 // Deleted activities are included as well so that every change, of any kind, has
                 // an entry in the returned dictionary; ToDictionary throws if the same activity id
                 // appears in more than one list.
-                var createdAndUpdatedChanges = (reportChanges.CreateByEntityTypeAndId.GetValueOrDefault(EntityTypes.Activity)?.Values ?? Enumerable.Empty<ReportChange>())
+                var activityChanges = (reportChanges.CreateByEntityTypeAndId.GetValueOrDefault(EntityTypes.Activity)?.Values ?? Enumerable.Empty<ReportChange>())
                     .Concat(reportChanges.UpdateByEntityTypeAndId.GetValueOrDefault(EntityTypes.Activity)?.Values ?? Enumerable.Empty<ReportChange>())
                     .Concat(reportChanges.DeleteByEntityTypeAndId.GetValueOrDefault(EntityTypes.Activity)?.Values ?? Enumerable.Empty<ReportChange>());
 
                 // Deleted changes are built from NewState too, which may hold little or no data
                 // for them.
-                var activities = createdAndUpdatedChanges.Select(c => CreateActivity(c.LastChangeId, c.EntityId, c.NewState)).ToArray();
+                var activities = activityChanges.Select(c => CreateActivity(c.LastChangeId, c.EntityId, c.NewState)).ToArray();
 
                 // For tag timelines the activity name and billing flag come from its group list,
                 // so the group lists of all changed activities must be known before they are

@@ -116,8 +116,7 @@ namespace Shared.Storage.Reporting.CategoryReporting
 
                 try
                 {
-                    var reportTimestamp = await _categoryReportDatabase.UpdateReportAsync(update, cancellationToken).ConfigureAwait(false);
-                    _reportTimestamp = reportTimestamp;
+                    _reportTimestamp = await _categoryReportDatabase.UpdateReportAsync(update, cancellationToken).ConfigureAwait(false);
                     // After a successful write, the mirror is rebuilt from the same snapshot that
                     // was sent, so the next call diffs against what was written.
                     _reportCategoryCache = categories

@@ -85,7 +85,7 @@ public class UserReportUpdater {
   }
 
   public async Task DeleteAsync(CancellationToken cancellationToken) {
-    using var _ = Profiler.Task("EnvironmentReportUpdater.Delete");
+    using var _ = Profiler.Task("UserReportUpdater.Delete");
     var timestamp = await _userReportDatabase.GetReportTimestampAsync(cancellationToken).ConfigureAwait(false);
 
     if (timestamp == null)

@@ -33,7 +33,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 // Report ids are sent in groups of at most 100 numbered parameters
                 // (ReportId0..ReportId99), one query per group, which keeps the parameter count of
                 // each statement bounded.
-                foreach (var reportIds in timelinePublishKeyByReportId.Keys.Batch(100))
+                foreach (var reportIds in timelinePublishKeyByReportId.Keys.Batch(SqlSettings.ParameterBatchSize))
                 {
                     var reportIdParameters = reportIds
                         .Select((r, i) => DbQueryParameter.Create($"ReportId{i}", r))
@@ -41,11 +41,11 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                     using (Profiler.Task("GetActivitiesSql"))
                     {
-                        var getActiviesSql = _activityDatabaseProvider.GetActivityTimesSql(reportIdParameters.Select(p => p.Name), fromTime, toTime);
+                        var getActivityTimesSql = _activityDatabaseProvider.GetActivityTimesSql(reportIdParameters.Select(p => p.Name), fromTime, toTime);
                         // FromHour and ToHour widen the range to whole hours (for example 10:20 to
                         // 11:05 becomes 10:00 to the end of the 11:00 hour), and FromTime and
                         // ToTime carry the exact bounds; a null bound passes null for both.
-                        connection.EnumerateValues(getActiviesSql, reportIdParameters
+                        connection.EnumerateValues(getActivityTimesSql, reportIdParameters
                             .Append(DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime))
                             .Append(DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime))
                             .Append(DbQueryParameter.Create("FromTime", fromTime))
@@ -92,7 +92,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 if (!timelinePublishKeyByReportId.Any())
                     return result;
 
-                foreach (var reportIds in timelinePublishKeyByReportId.Keys.Batch(100))
+                foreach (var reportIds in timelinePublishKeyByReportId.Keys.Batch(SqlSettings.ParameterBatchSize))
                 {
                     var reportIdParameters = reportIds
                         .Select((r, i) => DbQueryParameter.Create($"ReportId{i}", r))
@@ -137,10 +137,10 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                     DbQueryParameter.Create("ReportId", reportId)
                 };
 
-                var getActiviesSql = _activityDatabaseProvider.GetActivitiesSql(reportIdParameters.Select(p => p.Name), fromTime, toTime, orderAscending);
+                var getActivitiesSql = _activityDatabaseProvider.GetActivitiesSql(reportIdParameters.Select(p => p.Name), fromTime, toTime, orderAscending);
 
                 await connection.EnumerateValuesAsync(
-                        getActiviesSql,
+                        getActivitiesSql,
                         reportIdParameters
                             .Append(DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime))
                             .Append(DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime))
@@ -190,10 +190,10 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                     .Select((r, i) => DbQueryParameter.Create($"ReportId{i}", r))
                     .ToArray();
 
-                var getActiviesSql = _activityDatabaseProvider.GetActivitiesSql(reportIdParameters.Select(p => p.Name), fromTime, toTime, orderAscending);
+                var getActivitiesSql = _activityDatabaseProvider.GetActivitiesSql(reportIdParameters.Select(p => p.Name), fromTime, toTime, orderAscending);
 
                 await connection.EnumerateValuesAsync(
-                        getActiviesSql,
+                        getActivitiesSql,
                         reportIdParameters
                             .Append(DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime))
                             .Append(DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime))
@@ -257,7 +257,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                 var intervalByTimelinePublishKey = new Dictionary<string, Interval<DateTime>>();
 
-                foreach (var reportIds in timelinePublishKeyByReportId.Keys.Batch(100))
+                foreach (var reportIds in timelinePublishKeyByReportId.Keys.Batch(SqlSettings.ParameterBatchSize))
                 {
                     var reportIdParameters = reportIds
                         .Select((r, i) => DbQueryParameter.Create($"ReportId{i}", r))

@@ -247,7 +247,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 				// group lists were updated.
 				if (update.UpdateActivityNamesWithGroupListNames && update.ReportUpdate.UpdateGroupLists.Any())
 				{
-					using (Profiler.Task($"{nameof(update.UpdateActivityNamesWithGroupListNames)}"))
+					using (Profiler.Task(nameof(update.UpdateActivityNamesWithGroupListNames)))
 					{
 						foreach (var group in update.ReportUpdate.UpdateGroupLists)
 						{

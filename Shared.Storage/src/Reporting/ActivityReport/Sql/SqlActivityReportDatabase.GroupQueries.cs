@@ -86,7 +86,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                                 // run as batches of 100, 100 and 50. This keeps the parameter
                                 // count per statement bounded.
                                 tagTimelinePublishKeyByReportId
-                                    .Keys.Batch(100)
+                                    .Keys.Batch(SqlSettings.ParameterBatchSize)
                                     .Each(batchReportIds =>
                                     {
                                         var reportIdParameters = batchReportIds
@@ -133,7 +133,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                         using (Profiler.Task("EnumerateFirstLastActivities.ComputerUsage"))
                         {
                             cuTimelinePublishKeyByReportId
-                                .Keys.Batch(100)
+                                .Keys.Batch(SqlSettings.ParameterBatchSize)
                                 .Each(batchReportIds =>
                                 {
                                     var reportIdParameters = batchReportIds
@@ -198,7 +198,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                     }
 
                     // Uses the same batching of 100 report ids per statement as the other queries.
-                    foreach (var batchReportIds in timelinePublishKeyByReportId.Keys.Batch(100))
+                    foreach (var batchReportIds in timelinePublishKeyByReportId.Keys.Batch(SqlSettings.ParameterBatchSize))
                     {
                         var reportIdParameters = batchReportIds
                         .Select((r, i) => DbQueryParameter.Create($"ReportId{i}", r))

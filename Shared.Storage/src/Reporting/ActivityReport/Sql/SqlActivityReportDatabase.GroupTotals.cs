@@ -71,7 +71,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
       // Parameter names are built from the table's position i and the range's position j, for
       // example "from1_0" and "to1_0". That keeps them unique across every table and range in one
       // query. A null From or To gives no parameter, which leaves that side of the range open.
-      var parameterByParameterName = hourQueryByTable
+      var hourParametersByTable = hourQueryByTable
         .Select((k, i) => new { key = k.Key, parameters = k.Value.Select((v, j) => Tuple.Create(v.From == null ? null : DbQueryParameter.Create($"from{i}_{j}", v.From.Value.StartDateTime), v.To == null ? null : DbQueryParameter.Create($"to{i}_{j}", v.To.Value.StartDateTime))) })
         .ToDictionary(x => x.key, x => x.parameters.ToArray());
 
@@ -79,9 +79,9 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
       // Flattens the per-table parameters in dictionary order, from before to, skipping missing
       // bounds, so the parameter array carries exactly the names handed to the SQL builder. Both
       // values come from the same dictionary instance, so the names and the values stay in step.
-      var orderedParameters = parameterByParameterName.SelectMany(x => x.Value.SelectMany(v => new[] { v.Item1, v.Item2 })).Where(p => p != null).ToArray();
+      var orderedParameters = hourParametersByTable.SelectMany(x => x.Value.SelectMany(v => new[] { v.Item1, v.Item2 })).Where(p => p != null).ToArray();
 
-      return Tuple.Create(parameterByParameterName, orderedParameters);
+      return Tuple.Create(hourParametersByTable, orderedParameters);
     }
 
     public async Task<double> GetGroupTotalHoursAsync(string[] timelinePublishKeys, ReportGroupType reportGroupType, Dictionary<TableHourQueryKey, TableHourQuery[]> hourQueryByTable, DayOfWeek[] daysOfWeek, int[] hoursOfDay, int shiftDayStart, CancellationToken cancellationToken)
@@ -109,9 +109,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
         // Seconds from all batches are converted to hours, for example 5400 s becomes 1.5 h. With
         // no report ids the result is 0.
-        var totalHours = totalSeconds / 3600.0;
-
-        return totalHours;
+        return totalSeconds / 3600.0;
       }
     }
 
@@ -123,7 +121,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
     {
       using (Profiler.Task("SqlActivityReportDatabase.GetTopGroupsTotalHoursByKey"))
       {
-        var totalSecondsByReportIds = new List<KeyValuePair<int, long>>();
+        var totalSecondsByCommonIds = new List<KeyValuePair<int, long>>();
         using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
         {
           var reportIds = await GetReportIdsAsync(connection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
@@ -137,14 +135,14 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
               connection.EnumerateValues(
                   _activityDatabaseProvider.GetTopGroupsSql(ids, (byte)reportGroupType, batchMaxResultCount, hourQueryByTableWithParameters.Item1, daysOfWeek, hoursOfDay, shiftDayStart),
                   hourQueryByTableWithParameters.Item2)
-                .Each(r => totalSecondsByReportIds.Add(new KeyValuePair<int, long>(r[0].AsInt32(), r[1].AsInt64())));
+                .Each(r => totalSecondsByCommonIds.Add(new KeyValuePair<int, long>(r[0].AsInt32(), r[1].AsInt64())));
           }
         }
 
-        // A report id can come back from more than one batch, so the seconds are converted to
+        // A common id can come back from more than one batch, so the seconds are converted to
         // hours and then summed per id. For example, 1800 s and 5400 s give 0.5 h plus 1.5 h,
         // which is 2.0 h.
-        var result = totalSecondsByReportIds
+        var result = totalSecondsByCommonIds
            .Select(p => new KeyValuePair<int, double>(p.Key, p.Value / 3600.0))
            .GroupBy(p => p.Key, p => p.Value)
            .Select(g => new { commonId = g.Key, TotalHours = g.Sum() })

@@ -83,7 +83,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 {
                     // At most 100 hours go into one statement, bound as Hour0 to Hour99, which
                     // keeps the parameter count per statement bounded.
-                    foreach (var duplicateHourBatch in duplicatesByDayOfWeek.Select(d => d.Hour).Batch(100))
+                    foreach (var duplicateHourBatch in duplicatesByDayOfWeek.Select(d => d.Hour).Batch(SqlSettings.ParameterBatchSize))
                     {
                         cancellationToken.ThrowIfCancellationRequested();
 
@@ -280,7 +280,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                                 // column), with at most 100 distinct hours per statement.
                                 foreach (var groupByDayOfWeek in groupedTimes.GroupBy(d => d.Key.TimePart.DayOfWeek))
                                 {
-                                    foreach (var hourBatch in groupByDayOfWeek.Select(d => d.Key.TimePart.Hour).Distinct().Batch(100))
+                                    foreach (var hourBatch in groupByDayOfWeek.Select(d => d.Key.TimePart.Hour).Distinct().Batch(SqlSettings.ParameterBatchSize))
                                     {
                                         var parameters = hourBatch.Select((h, i) => DbQueryParameter.Create($"Hour{i}", h)).ToArray();
 
@@ -368,7 +368,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                             {
                                 using (Profiler.Task($"UpdateGroupTime"))
                                 {
-                                    var deleteQueries = updates.Select((td, i) => _activityDatabaseProvider.UpdateGroupTimeQuery(
+                                    var updateQueries = updates.Select((td, i) => _activityDatabaseProvider.UpdateGroupTimeQuery(
                                             timeTableRule,
                                             groupTypeDeltas.Key,
                                             td.Item2,
@@ -379,10 +379,10 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                                         ))
                                         .ToArray();
 
-                                    var result = await transaction.ExecuteNonQueryAsync(deleteQueries, cancellationToken).ConfigureAwait(false);
-                                    if (result != deleteQueries.Length)
+                                    var result = await transaction.ExecuteNonQueryAsync(updateQueries, cancellationToken).ConfigureAwait(false);
+                                    if (result != updateQueries.Length)
                                     {
-                                        throw new DBConcurrencyException($"Invalid number of updates. Expected {deleteQueries.Length}, " +
+                                        throw new DBConcurrencyException($"Invalid number of updates. Expected {updateQueries.Length}, " +
                                                                          $"but was {result}.");
                                     }
                                 }

@@ -406,7 +406,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                         return new ActivityReportActivity[0];
 
                     var result = new List<ActivityReportActivity>();
-                    foreach (var batch in activityIds.Batch(100))
+                    foreach (var batch in activityIds.Batch(SqlSettings.ParameterBatchSize))
                     {
                         // Parameter names restart from zero in every batch (ActivityId0 to
                         // ActivityId99), which is safe because each batch is a separate statement.
@@ -450,10 +450,10 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                         return new ActivityReportActivity[0];
 
                     var result = new List<ActivityReportActivity>();
-                    foreach (var batch in groupIds.Batch(100))
+                    foreach (var batch in groupIds.Batch(SqlSettings.ParameterBatchSize))
                     {
                         var rowParams = batch
-                            .Select((glId, i) => DbQueryParameter.Create($"GroupId{i}", glId))
+                            .Select((groupId, i) => DbQueryParameter.Create($"GroupId{i}", groupId))
                             .ToArray();
 
                         var sql = _activityDatabaseProvider.GetActivitiesByGroupIdsSql(rowParams.Select(p => p.Name));
@@ -491,7 +491,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                         return new ActivityReportActivity[0];
 
                     var result = new List<ActivityReportActivity>();
-                    foreach (var batch in groupListIds.Batch(100))
+                    foreach (var batch in groupListIds.Batch(SqlSettings.ParameterBatchSize))
                     {
                         var rowParams = batch
                             .Select((glId, i) => DbQueryParameter.Create($"GroupListId{i}", glId))
@@ -539,7 +539,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                     // Report ids are unique dictionary keys, so each report falls into exactly one
                     // batch. That keeps result.Add below from meeting a duplicate key.
-                    foreach (var batch in timelinePublishKeyByReportId.Keys.Batch(100))
+                    foreach (var batch in timelinePublishKeyByReportId.Keys.Batch(SqlSettings.ParameterBatchSize))
                     {
                         var rowParams = batch
                             .Select((r, i) => DbQueryParameter.Create($"ReportId{i}", r))

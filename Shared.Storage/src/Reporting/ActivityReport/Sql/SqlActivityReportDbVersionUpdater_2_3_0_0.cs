@@ -88,9 +88,9 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
         private void PatchUpperKey(IDatabaseQueryable queryable)
         {
-            var command = (IDatabaseTransaction)queryable;
+            var transaction = (IDatabaseTransaction)queryable;
             // The whole upper-key patch runs as a single statement inside the upgrade transaction.
-            command.ExecuteNonQueryAsync(PatchUpperKeyScript).Wait();
+            transaction.ExecuteNonQueryAsync(PatchUpperKeyScript).Wait();
         }
 
         public Version Version { get; } = new Version(2, 3, 0, 0);

@@ -63,20 +63,20 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         {
             // Rows are read into an array first so the updates below do not run while the reader
             // is still open.
-            var activities = queryable.EnumerateValues($"select CommonId, Name from Ar_CommonGroupList where {_keyColumnName} <> Name")
+            var commonGroupLists = queryable.EnumerateValues($"select CommonId, Name from Ar_CommonGroupList where {_keyColumnName} <> Name")
                 .Select(row => new { CommonId = row[0].AsInt32(), Name = row[1].AsString() })
                 .ToArray();
 
-            foreach (var activity in activities)
+            foreach (var commonGroupList in commonGroupLists)
             {
                 // The same parameters serve both statements, so the common row and its per-report
                 // group list rows keep the same key and hash.
                 var parameters = new[]
                 {
-                    DbQueryParameter.Create("KeyHash", CreateKeyHash(activity.Name)),
-                    DbQueryParameter.Create("Key", activity.Name),
-                    DbQueryParameter.Create("UpperKey", ToUpperKey(activity.Name)),
-                    DbQueryParameter.Create("CommonId", activity.CommonId),
+                    DbQueryParameter.Create("KeyHash", CreateKeyHash(commonGroupList.Name)),
+                    DbQueryParameter.Create("Key", commonGroupList.Name),
+                    DbQueryParameter.Create("UpperKey", ToUpperKey(commonGroupList.Name)),
+                    DbQueryParameter.Create("CommonId", commonGroupList.CommonId),
                 };
 
                 queryable.ExecuteNonQueryAsync(

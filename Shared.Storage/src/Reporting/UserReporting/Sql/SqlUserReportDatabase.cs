@@ -63,7 +63,7 @@ public class SqlUserReportDatabase : IUserReportDatabase {
     using var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false);
     // The report row is written first, so a stale stamp fails the transaction before any user row
     // is changed.
-    var updatedProject = await UpdateReportAsync(transaction, update, cancellationToken).ConfigureAwait(false);
+    var updatedReport = await UpdateReportAsync(transaction, update, cancellationToken).ConfigureAwait(false);
 
     // Deletes run before updates and inserts; deleted ids are absent from the current list, while
     // created ids are absent from the local copy.
@@ -80,7 +80,7 @@ public class SqlUserReportDatabase : IUserReportDatabase {
     // transaction uncommitted.
     transaction.Commit();
 
-    return RandomSequence.Parse(updatedProject.Timestamp);
+    return RandomSequence.Parse(updatedReport.Timestamp);
   }
 
   public async Task DeleteReportAsync(RandomSequence timestamp, CancellationToken cancellationToken) {
@@ -145,7 +145,7 @@ public class SqlUserReportDatabase : IUserReportDatabase {
 
   async Task CreateUsersAsync(IDatabaseTransaction transaction, ReportUser[] users,
                               CancellationToken cancellationToken) {
-    using var _ = Profiler.Task("UserReport.UpdateUsers");
+    using var _ = Profiler.Task("UserReport.CreateUsers");
 
     cancellationToken.ThrowIfCancellationRequested();
 
@@ -191,7 +191,7 @@ public class SqlUserReportDatabase : IUserReportDatabase {
 
     // Ids are sent in batches of 100, each as its own parameter, to keep the parameter count per
     // statement bounded; for example, 250 ids run as 100, 100 and 50.
-    foreach (var userBatch in users.Batch(100)) {
+    foreach (var userBatch in users.Batch(SqlSettings.ParameterBatchSize)) {
       cancellationToken.ThrowIfCancellationRequested();
 
       var queryParameters = userBatch.Select((id, i) => DbQueryParameter.Create("UserId" + i, id)).ToArray();
