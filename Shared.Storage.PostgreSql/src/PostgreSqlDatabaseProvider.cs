@@ -13,9 +13,6 @@ namespace Shared.Storage.PostgreSql
     /// </summary>
     public class PostgreSqlDatabaseProvider : ISqlDatabaseProvider
     {
-        private const string UniqueViolation = "23505";
-        private const string ReadOnlyTransaction = "25006";
-
         private readonly ConcurrentDictionary<SqlConnectionInfo, PostgreSqlDatabase> _databases = new ConcurrentDictionary<SqlConnectionInfo, PostgreSqlDatabase>();
 
         public ISqlDatabase GetDatabase(SqlConnectionInfo connectionInfo)
@@ -38,9 +35,9 @@ namespace Shared.Storage.PostgreSql
         {
             switch ((ex as PostgresException)?.SqlState)
             {
-                case UniqueViolation:
+                case PostgresErrorCodes.UniqueViolation:
                     return SqlDatabaseExceptionType.DuplicateKey;
-                case ReadOnlyTransaction:
+                case PostgresErrorCodes.ReadOnlySqlTransaction:
                     return SqlDatabaseExceptionType.DatabaseReadOnly;
                 default:
                     return null;
