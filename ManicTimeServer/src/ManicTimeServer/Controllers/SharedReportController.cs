@@ -69,23 +69,23 @@ namespace ManicTimeServer.Controllers
             {
                 // A missing or unknown hash returns 403 rather than 404, so it is not revealed
                 // whether a code exists.
-                return (IActionResult)new StatusCodeResult(403);
+                return new StatusCodeResult(403);
             }
             
             ServerSettings serverSettings = await _settingsService.GetAsync(CancellationToken.None);
             // The settings are copied before private sections are cleared, so only this copy is
             // changed before it is serialized into the page.
             ServerSettings settings = new ServerSettings(serverSettings);
-            settings.MailingSettings = (ServerMailingSettings)null;
-            settings.ActiveTimeSettings = (ServerActiveTimeSettings)null;
-            settings.Setup = (string)null;
-            settings.CustomWorkTimeSettings = (List<CustomWorkTimeSettings>)null;
+            settings.MailingSettings = null;
+            settings.ActiveTimeSettings = null;
+            settings.Setup = null;
+            settings.CustomWorkTimeSettings = null;
             var sharedReportHomeModel = new SharedReportHomeModel()
             {
                 Title = sharedReport.Name,
-                Settings = JsonSerializer.Serialize((object)settings)
+                Settings = JsonSerializer.Serialize(settings)
             };
-            return (IActionResult)View("SharedReport", (object)sharedReportHomeModel);
+            return View("SharedReport", sharedReportHomeModel);
         }
 
         [HttpGet]
@@ -95,7 +95,7 @@ namespace ManicTimeServer.Controllers
             var sharedReport = await _sharedReportsDatabase.GetSharedReportByHashAsync(hash, CancellationToken.None);
             if (sharedReport == null)
             {
-                return (IActionResult)new StatusCodeResult(403);
+                return new StatusCodeResult(403);
             }
 
             // An unknown or missing groupBy, or a number, falls back to daily totals; None, which
@@ -109,17 +109,17 @@ namespace ManicTimeServer.Controllers
             var toDate = to.ToDate();
             // The query is built for specific tags with no user filter, so every timeline it
             // returns is read.
-            CommonReportQuery reportQuery = await _analyticsService.CreateReportQueryAsync(ReportGroupType.SpecificTags, new int?(), (string[])null, CancellationToken.None, true);
-            var source = new List<Tuple<string, TagReportResult>>();
+            CommonReportQuery reportQuery = await _analyticsService.CreateReportQueryAsync(ReportGroupType.SpecificTags, null, null, CancellationToken.None, true);
+            var tagReportResults = new List<Tuple<string, TagReportResult>>();
             foreach (var tc in sharedReport.TagCombinations)
             {
                 // The billable label filter takes the report's stored filter type cast directly to
                 // TagLabelFilterType. Each tag combination is queried in turn, and results keep
                 // the stored order.
-                TagReportResult byTagCombination = await _tagReports.GetAsync(new GetTagsQuery(fromDate, toDate, (DayOfWeek[])null, (int[])null, tc, totalBy, new TagLabelFilter(TagLabels.Billable, (TagLabelFilterType) sharedReport.BillableFilterType), reportQuery), CancellationToken.None);
-                source.Add(Tuple.Create<string, TagReportResult>(tc, byTagCombination));
+                TagReportResult tagReportResult = await _tagReports.GetAsync(new GetTagsQuery(fromDate, toDate, null, null, tc, totalBy, new TagLabelFilter(TagLabels.Billable, (TagLabelFilterType) sharedReport.BillableFilterType), reportQuery), CancellationToken.None);
+                tagReportResults.Add(Tuple.Create(tc, tagReportResult));
             }
-            return (IActionResult)new ObjectResult((object)SharedReportViewModel.Create(sharedReport.Name, source.ToArray()));
+            return new ObjectResult(SharedReportViewModel.Create(sharedReport.Name, tagReportResults.ToArray()));
         }
 
         [HttpGet]
@@ -129,39 +129,39 @@ namespace ManicTimeServer.Controllers
             var sharedReport = await _sharedReportsDatabase.GetSharedReportByHashAsync(hash, CancellationToken.None);
             if (sharedReport == null)
             {
-                return (IActionResult)new StatusCodeResult(403);
+                return new StatusCodeResult(403);
             }
 
             var settings = await _settingsService.GetAsync(CancellationToken.None);
             var fromDate = from.ToDate();
             var toDate = to.ToDate();
-            CommonReportQuery common = await _analyticsService.CreateReportQueryAsync(ReportGroupType.SpecificTags, new int?(), (string[])null, CancellationToken.None, true);
+            CommonReportQuery reportQuery = await _analyticsService.CreateReportQueryAsync(ReportGroupType.SpecificTags, null, null, CancellationToken.None, true);
             // Only the report's first tag combination feeds the table. It throws if
             // TagCombinations is empty. The pattern is case-insensitive and anchored at the start
             // only, so longer tag names that begin with it also match.
-            CommonReportQuery reportQuery = common; var queryMatcher = new QueryToActivityMatcher(_queryParser, string.Format("#\"(?i:^{0})\"", (object)sharedReport.TagCombinations[0]));
-            // A BillableFilterType of 1 limits the table to billable activities; any other value
-            // includes all of them.
-            bool onlyBillable = sharedReport.BillableFilterType == 1;
+            var queryMatcher = new QueryToActivityMatcher(_queryParser, string.Format("#\"(?i:^{0})\"", sharedReport.TagCombinations[0]));
+            // A BillableFilterType of ShouldContainOnly limits the table to billable activities;
+            // any other value includes all of them.
+            bool onlyBillable = (TagLabelFilterType) sharedReport.BillableFilterType == TagLabelFilterType.ShouldContainOnly;
             TotalType totalTypeFromGroupBy = GetTimeSheetTotalByFromGroupByParam(groupBy);
             // Columns start at each date's start time. The day shift is applied later, when
             // comment windows are built.
-            TotalsColumnGenerator totalsColumnGenerator = new TotalsColumnGenerator(settings.FirstDayOfWeek, totalTypeFromGroupBy, fromDate.StartDateTime(), toDate.StartDateTime(), (DayOfWeek[])null);
+            TotalsColumnGenerator totalsColumnGenerator = new TotalsColumnGenerator(settings.FirstDayOfWeek, totalTypeFromGroupBy, fromDate.StartDateTime(), toDate.StartDateTime(), null);
 
             var columnOptions = ColumnOptions.Columns.Where(c=>c.ColumnType == ColumnType.TagNames);
             var treeBuilder = new TimeSheetTreeBuilder(columnOptions, true, totalsColumnGenerator);
             
             await AddActivitesToTimesheetTreeBuilderAsync(reportQuery, fromDate, toDate, onlyBillable, queryMatcher, treeBuilder, settings.ShiftDayStart, CancellationToken.None);
             // Rounding is built with fixed values rather than read from the server settings.
-            var classRounding = new TimeSheetRounding(false, 0, RoundingOption.RoundTime, false);
-            treeBuilder.UpdateRoundedTotals(classRounding);
+            var rounding = new TimeSheetRounding(false, 0, RoundingOption.RoundTime, false);
+            treeBuilder.UpdateRoundedTotals(rounding);
             var treeList = treeBuilder.GetTreeList();
             // No matching activity gives a null result body instead of an empty group list.
             if (treeList == null || !treeList.Any()) {
                 return new ObjectResult(null);
             }
             var sharedReportTableGroupViewModels = GetSharedReportTableGroups(totalsColumnGenerator, treeList, maxResultCount, settings.ShiftDayStart);
-            return (IActionResult)new ObjectResult(new SharedReportTableViewModel()
+            return new ObjectResult(new SharedReportTableViewModel()
             {
                 Groups = sharedReportTableGroupViewModels
             });
@@ -173,19 +173,19 @@ namespace ManicTimeServer.Controllers
             {
                 ServerUser[] users = await _userDatabase.GetUsersAsync(cancellationToken, commonTimeline.Owner.UserId);
                 // Single throws unless the owner lookup returns exactly one user.
-                ServerUser user = ((IEnumerable<ServerUser>) users).Single<ServerUser>();
+                ServerUser user = users.Single();
                 Timeline timeline = await _timelineService.GetTimelineAsync(commonTimeline.TimelineKey, cancellationToken);
                 TimelineEnvironment timelineEnvironment = await _timelineEnvironmentDatabase.GetAsync(timeline.EnvironmentId, cancellationToken);
                 
                 // The range runs from the start of fromDate to the end of toDate, so both end
                 // dates are fully included.
-                await _timeSheetActivityReader.EnumerateActivitiesAsync(user, timeline, timelineEnvironment, fromDate.StartDateTime(), toDate.EndDateTime(), onlyBillable, shiftDayStart, (Action<TimeSheetActivity>) (activity =>
+                await _timeSheetActivityReader.EnumerateActivitiesAsync(user, timeline, timelineEnvironment, fromDate.StartDateTime(), toDate.EndDateTime(), onlyBillable, shiftDayStart, activity =>
                 {
                     // Activities that fail the tag query are skipped before they reach the tree.
-                    if (!queryMatcher.IsSatisfiedBy((IParsableActivity) activity, true))
+                    if (!queryMatcher.IsSatisfiedBy(activity, true))
                         return;
                     timeSheetTreeBuilder.AddActivitiy(activity);
-                }), CancellationToken.None);
+                }, CancellationToken.None);
             }
         }
 
@@ -204,7 +204,7 @@ namespace ManicTimeServer.Controllers
                 // the last column has no upper bound, and a MinValue column start means no lower
                 // bound. Example: shiftDayStart 4 with daily columns gives a window from 04:00 one
                 // day to 04:00 the next.
-                var sharedReportTableGroupItemViewModels = nodes.Where<TagNode>(n => !n.IsTotalsNode && n.RoundedPartialTotals[index] > 0).Select(n => new SharedReportTableGroupItemViewModel(TagNode.GetDisplayName(n, null), n.GetCommentsInRange(dateTime == DateTime.MinValue ? DateTimeOffset.MinValue : dateTime.AddHours(shiftDayStart), totalsColumnGenerator.ColumnsCount <= index + 1 ? new DateTimeOffset?() : new DateTimeOffset?(totalsColumnGenerator.Columns[index + 1].AddHours(shiftDayStart))), TimeSpan.FromSeconds(n.RoundedPartialTotals[index]).TotalHours)).OrderByDescending(x => x.TotalHours).ToArray();
+                var sharedReportTableGroupItemViewModels = nodes.Where(n => !n.IsTotalsNode && n.RoundedPartialTotals[index] > 0).Select(n => new SharedReportTableGroupItemViewModel(TagNode.GetDisplayName(n, null), n.GetCommentsInRange(dateTime == DateTime.MinValue ? DateTimeOffset.MinValue : dateTime.AddHours(shiftDayStart), totalsColumnGenerator.ColumnsCount <= index + 1 ? new DateTimeOffset?() : new DateTimeOffset?(totalsColumnGenerator.Columns[index + 1].AddHours(shiftDayStart))), TimeSpan.FromSeconds(n.RoundedPartialTotals[index]).TotalHours)).OrderByDescending(x => x.TotalHours).ToArray();
 
                 if (sharedReportTableGroupItemViewModels.Count() == 0)
                 {

@@ -65,7 +65,7 @@ namespace ManicTimeServer.Controllers
             {
                 Name = name,
                 Color = $"#{ColorHelper.ToRgbString(RandomColorGenerator.GetRandomColor(name))}",
-                Hours = ((object[])tagReportResult.Columns)
+                Hours = tagReportResult.Columns
                                     .Select((c, i) => TimeSpan.FromSeconds(tagReportResult.TotalSeconds.Sum(r => r[i])).TotalHours)
                                     .ToArray()
             };

@@ -56,8 +56,7 @@ namespace ManicTime.Server.Shell
 
         private static int Start(ServerStartupArguments startupArguments)
         {
-            var console = startupArguments.ConsoleOutputFormat;
-            if (console == "json")
+            if (startupArguments.ConsoleOutputFormat == "json")
             {
                 ConsoleWriter.Output = new JsonSerializedConsoleWriterOutput();
             }
