@@ -14,9 +14,9 @@ namespace Oblatix.ManicTime.Shared.Tags.Labels
         /// <summary>
         /// True when the tag combination holds the billable tag, in any case.
         /// </summary>
-        public static bool IsBillable(string tagName)
+        public static bool IsBillable(string tagCombination)
         {
-            return tagName != null && tagName.Split(',').Any(t => t.Trim().Equals(Billable, StringComparison.OrdinalIgnoreCase));
+            return tagCombination != null && tagCombination.Split(',').Any(t => t.Trim().Equals(Billable, StringComparison.OrdinalIgnoreCase));
         }
     }
 }
